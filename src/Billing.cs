@@ -1,8 +1,8 @@
 using System.Diagnostics;
-using System.Windows;
-using System.Windows.Threading;
+using Avalonia.Threading;
 using Wing.Api;
 using Wing.Ambient;
+using Wing.Reader;
 
 namespace Wing;
 
@@ -64,6 +64,9 @@ public sealed class Billing
 
     /// <summary>The founder asked to change plan from somewhere with no link of its own, such as the paused screen.</summary>
     public event Action? ShowPlans;
+
+    /// <summary>Where questions and notes about buying are shown.</summary>
+    public UI.CardWindow? Card { get; set; }
 
     private DispatcherTimer? _watch;
     private string? _lastFront;
@@ -291,9 +294,9 @@ public sealed class Billing
                 {
                     // The result is discarded because ManageAsync reports its own failures through
                     // Handle.
-                    if (MessageBox.Show(e.Body + "\n\nOpen Manage plan now?", e.Title,
-                            MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
-                        _ = ManageAsync();
+                    Card?.ShowChoices(e.Title, e.Body + "\n\nOpen Manage plan now?",
+                        ("Open Manage plan", () => _ = ManageAsync()), ("Not now", () => Card.Hide()));
+                    Card?.Present();
                 }
                 else
                 {
@@ -311,8 +314,11 @@ public sealed class Billing
         }
     }
 
-    private static void Info(string title, string text) =>
-        MessageBox.Show(text, title, MessageBoxButton.OK, MessageBoxImage.Information);
+    private static void Info(string title, string text)
+    {
+        Shared.Card?.ShowError(title, text);
+        Shared.Card?.Present();
+    }
 
     // ------------------------------------------------------------------------
     // Leaving the app
@@ -340,7 +346,7 @@ public sealed class Billing
             State is { PlanKey: not "free" } packOwner ? packOwner.PackReadsLeft : null);
 
         // Check now, and keep watching briefly: a card sometimes takes a moment to clear.
-        PollAsync();
+        _ = PollAsync();
     }
 
     private void Open(Uri url, string fromPlan, int? fromPackReads = null)
@@ -367,7 +373,7 @@ public sealed class Billing
         // At most one timer runs. A second purchase reuses it.
         if (_watch is not null) return;
         _watch = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        _watch.Tick += (_, _) => WatchTick();
+        _watch.Tick += async (_, _) => await WatchTickAsync();
         _watch.Start();
     }
 
@@ -377,7 +383,7 @@ public sealed class Billing
         _watch = null;
     }
 
-    private void WatchTick()
+    private async Task WatchTickAsync()
     {
         // The timer stops by itself once the purchase has expired, for example 30 minutes after
         // checkout opened.
@@ -388,9 +394,9 @@ public sealed class Billing
             return;
         }
 
-        // Wing's own window activating is also "a foreground change", so it is named explicitly. A change to
-        // a browser is not a return, so it must not fire a poll.
-        string? front = ForegroundTracker.WingIsInFront() ? "wing" : ForegroundTracker.Target()?.Key;
+        // Wing's own window activating is also "a foreground change", so it is named explicitly: the
+        // reader never reports Wing's own. A change to a browser is not a return, so it must not fire a poll.
+        string? front = (await AtSpiReader.FrontAsync())?.App.Key ?? "wing";
         if (front is null || front == _lastFront) return;
 
         // The first value seen is just what had focus when the purchase began.
@@ -399,7 +405,7 @@ public sealed class Billing
         // Switching to a browser, such as the checkout tab, is not a return.
         if (first || AmbientPolicy.IsBrowser(front)) return;
 
-        PollAsync();
+        _ = PollAsync();
     }
 
     /// <summary>

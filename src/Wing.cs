@@ -15,15 +15,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using InputKeyboard = System.Windows.Input.Keyboard;
-using InputMouse = System.Windows.Input.Mouse;
+using Avalonia.Threading;
 using Wing.Ambient;
 using Wing.Api;
 using Wing.Auth;
@@ -133,17 +125,17 @@ public static class SmokeLogic
             "{\"error\":\"code_expired\",\"message\":\"That code has expired. "
             + "Open the page you saw after paying again for a fresh one.\"}"));
         Expect(expired.Title == "That code has expired"
-            && expired.Detail == "That code has expired. Open the page you saw after paying again for a fresh one.",
+            && expired.Body == "That code has expired. Open the page you saw after paying again for a fresh one.",
                "expired: " + expired);
         var linked = ClaimLink.Failure(Error(HttpStatusCode.Conflict,
             "{\"error\":\"already_linked\",\"message\":\"This purchase already unlocks another Wing account.\"}"));
-        Expect(linked.Detail == "This purchase already unlocks another Wing account.",
+        Expect(linked.Body == "This purchase already unlocks another Wing account.",
                "already linked: " + linked);
         // already_subscribed gets its own title.
         var subscribed = ClaimLink.Failure(Error(HttpStatusCode.Conflict,
             "{\"error\":\"already_subscribed\",\"store\":\"stripe\",\"plan\":\"pro\","
             + "\"message\":\"One account is never charged twice.\"}"));
-        Expect(subscribed.Title == "You already have Wing Pro" && subscribed.Detail == "One account is never charged twice.",
+        Expect(subscribed.Title == "You already have Wing Pro" && subscribed.Body == "One account is never charged twice.",
                "already subscribed: " + subscribed);
         Expect(ClaimLink.Failure(Error(HttpStatusCode.TooManyRequests,
             "{\"error\":\"rate_limited\"}")).Title == "Too many tries", "429");
@@ -335,6 +327,7 @@ public sealed class Updater
     public static readonly Updater Shared = new();
 
     public const string FeedUrl = "https://updates.example/download/windows.json";
+    public const string LinuxFeedUrl = "https://updates.example/download/linux.json";
 
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
     private DispatcherTimer? _timer;
@@ -345,7 +338,9 @@ public sealed class Updater
 
     private Updater()
     {
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("Wing-windows/" + WingApi.Version);
+        // Linux asks its own feed as "Wing-linux/…", the way WingApi names itself.
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd(
+            (OperatingSystem.IsLinux() ? "Wing-linux/" : "Wing-windows/") + WingApi.Version);
     }
 
     public void Start()
@@ -365,7 +360,7 @@ public sealed class Updater
     {
         try {
             var feed = JsonSerializer.Deserialize<Feed>(
-                await _http.GetStringAsync(FeedUrl).ConfigureAwait(false));
+                await _http.GetStringAsync(OperatingSystem.IsLinux() ? LinuxFeedUrl : FeedUrl).ConfigureAwait(false));
             if (feed?.Version is not { Length: > 0 } version) return null;
             // Version.TryParse needs two to four numeric parts, so a feed or app version like "2"
             // or "2.0-beta" gives null.
@@ -382,10 +377,8 @@ public sealed class Updater
             AvailableVersion = version;
             DownloadUrl = link;
             // After ConfigureAwait(false) this runs off the UI thread, so the event is posted to
-            // the application's dispatcher. With no current Application the properties still
-            // update but nobody is told.
-            if (first) System.Windows.Application.Current?.Dispatcher.BeginInvoke(
-                new Action(() => UpdateAvailable?.Invoke(version)));
+            // the UI thread's dispatcher.
+            if (first) Dispatcher.UIThread.Post(() => UpdateAvailable?.Invoke(version));
             return true;
         } catch (Exception error) {
             Log.Write("update check: " + error.GetType().Name);

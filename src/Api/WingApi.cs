@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Wing.Auth;
-using Wing.Diagnostics;
 
 namespace Wing.Api;
 

@@ -59,8 +59,8 @@ internal static class TokenStore
     }
 
     /// <summary>
-    /// DPAPI-encrypted under the per-user scope, so the file is useless off
-    /// this Windows account.
+    /// On Windows, DPAPI-encrypted under the per-user scope, so the file is useless off
+    /// this Windows account. Elsewhere readable by its owner only.
     /// </summary>
     private static byte[]? Read(string path)
     {
@@ -68,9 +68,11 @@ internal static class TokenStore
         {
             try
             {
-                return File.Exists(path)
+                if (!File.Exists(path)) return null;
+                // DPAPI exists only on Windows. Elsewhere the same bytes sit in an owner-only file.
+                return OperatingSystem.IsWindows()
                     ? ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.CurrentUser)
-                    : null;
+                    : File.ReadAllBytes(path);
             }
             catch (Exception e)
             {
@@ -90,7 +92,15 @@ internal static class TokenStore
                 // Written to a temp file and then moved over the target, so a crash mid-write
                 // leaves the previous file intact.
                 var temp = path + ".tmp";
-                File.WriteAllBytes(temp, ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser));
+                if (OperatingSystem.IsWindows())
+                    File.WriteAllBytes(temp, ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser));
+                else
+                {
+                    // Created owner-only before the bytes go in, as SingleInstance does for its socket.
+                    using (File.Create(temp)) { }
+                    File.SetUnixFileMode(temp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+                    File.WriteAllBytes(temp, plain);
+                }
                 File.Move(temp, path, overwrite: true);
             }
             catch (Exception e)

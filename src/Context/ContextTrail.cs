@@ -54,7 +54,7 @@ public sealed class ContextTrail
     {
         // The key is the app, who the screen is with, and the page; the title stands in
         // for the page when no one could be named.
-        var who = Who(text, title, Reader.UiaReader.IsWebHost(appKey));
+        var who = Who(text, title, Ambient.AmbientPolicy.IsBrowser(appKey));
         // Example: app "mail", no one named, no page, title "Inbox" gives "mail||Inbox". Once a
         // page is known, the title is left out of the key.
         var key = $"{appKey}|{who ?? ""}|{page ?? (who is null ? title ?? "" : "")}";

@@ -1,4 +1,4 @@
-using System.Windows.Media;
+using Avalonia.Media;
 
 namespace Wing.Pocket;
 
@@ -9,6 +9,6 @@ public sealed class PickCandidate
 {
     public int Index { get; init; }
     public string? File { get; init; }
-    public ImageSource? Thumb { get; init; }
+    public IImage? Thumb { get; init; }
     public string Text { get; init; } = "";
 }

@@ -78,3 +78,15 @@ public static class PocketCommands
         bool Rx(string pattern) => Regex.IsMatch(w, pattern);
     }
 }
+
+/// What a pocket instruction is for.
+public enum PocketCommandKind
+{
+    Show,
+    Pick,
+    Clear,
+    PasteAll,
+    PasteNext,
+    Keep,
+    Refine,
+}

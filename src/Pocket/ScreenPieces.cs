@@ -1,14 +1,12 @@
-using System.Diagnostics;
 using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Automation;
-using Wing.Native;
+using Avalonia;
+using Wing.Reader;
 namespace Wing.Pocket;
 
 // What the person can see on the screen, as a list of chunks.
 //
 // Walks the accessibility tree of a window and returns one string per
-// piece of text instead of one long string. Collect does the walk and
+// piece of text instead of one long string. The reader's AT-SPI walk
 // keeps each leaf with its place on screen; Assemble joins leaves that
 // sit in one block and on one line back into chunks.
 public static class ScreenPieces
@@ -17,32 +15,32 @@ public static class ScreenPieces
     /// This caps the list returned by both Assemble and FromText.
     /// </summary>
     public const int MaxPieces = 150;
-    const int MaxNodes = 8000;
-    const int MaxDepth = 64;
+    public const int MaxNodes = 8000;
+    public const int MaxDepth = 64;
     /// <summary>
     /// Wall time for the whole walk, shared across all roots.
     /// </summary>
-    static readonly TimeSpan Budget = TimeSpan.FromMilliseconds(1500);
+    public static readonly TimeSpan Budget = TimeSpan.FromMilliseconds(1500);
 
     // Buttons, menus and the rest are chrome — reading them stops the
     // list feeling like the page. Text INSIDE them still comes through
     // as Text leaves.
-    static readonly HashSet<ControlType> Skip = new()
+    public static readonly HashSet<uint> Skip = new()
     {
-        ControlType.Button, ControlType.SplitButton, ControlType.MenuItem,
-        ControlType.Menu, ControlType.MenuBar, ControlType.ToolBar,
-        ControlType.ComboBox, ControlType.CheckBox, ControlType.RadioButton,
-        ControlType.Slider, ControlType.Spinner, ControlType.ScrollBar,
-        ControlType.TabItem, ControlType.TitleBar, ControlType.StatusBar,
-        ControlType.ProgressBar, ControlType.Thumb, ControlType.Separator,
-        ControlType.ToolTip, ControlType.Calendar,
+        AtSpiRole.PushButton, AtSpiRole.ToggleButton, AtSpiRole.MenuItem,
+        AtSpiRole.Menu, AtSpiRole.MenuBar, AtSpiRole.ToolBar,
+        AtSpiRole.ComboBox, AtSpiRole.CheckBox, AtSpiRole.RadioButton,
+        AtSpiRole.Slider, AtSpiRole.SpinButton, AtSpiRole.ScrollBar,
+        AtSpiRole.PageTab, AtSpiRole.TitleBar, AtSpiRole.StatusBar,
+        AtSpiRole.ProgressBar, AtSpiRole.PopupMenu, AtSpiRole.Separator,
+        AtSpiRole.ToolTip, AtSpiRole.Calendar,
     };
 
     // A run of these inside a block is one line of prose. Anything else
     // ends the line.
-    static readonly HashSet<ControlType> Inline = new()
+    public static readonly HashSet<uint> Inline = new()
     {
-        ControlType.Text, ControlType.Hyperlink, ControlType.Image,
+        AtSpiRole.Label, AtSpiRole.Static, AtSpiRole.Link, AtSpiRole.Image,
     };
 
     // Speaker labels an app puts in front of a message.
@@ -77,181 +75,6 @@ public static class ScreenPieces
         new(@"^(?:jan|feb|mar|apr|may|jun|jul|aug|sep|oct|nov|dec)[a-z]*\.?\s+\d{1,2}(?:,\s+\d{4})?(?:\s+at\s+\d{1,2}:\d{2}\s*(?:am|pm)?)?$"),
         new(@"^\d{1,2}[/.-]\d{1,2}(?:[/.-]\d{2,4})?$"),
     };
-
-    public static List<string> Read(nint hwnd)
-    {
-        if (hwnd == IntPtr.Zero) return new();
-        // Any failure is logged by exception type only, so no screen text reaches the log, and an
-        // empty list is returned.
-        try { return Assemble(Collect(hwnd), NativeMethods.WindowTitle(hwnd)); }
-        catch (Exception e) { Log.Write("pieces: " + e.GetType().Name); return new(); }
-    }
-
-    // Walk once, keeping every leaf with its place on screen and the
-    // block it came from, so Assemble can join them back together.
-    public static List<Run> Collect(nint hwnd)
-    {
-        var runs = new List<Run>();
-        // Caching covers each element alone. The walker fetches every child with the same request,
-        // so the four properties are read from the cache.
-        var req = new CacheRequest { TreeScope = TreeScope.Element };
-        req.Add(AutomationElement.NameProperty);
-        req.Add(AutomationElement.ControlTypeProperty);
-        req.Add(AutomationElement.BoundingRectangleProperty);
-        req.Add(AutomationElement.IsOffscreenProperty);
-        var walker = TreeWalker.ControlViewWalker;
-        var started = Stopwatch.StartNew();
-        int visited = 0;
-        int nextBlock = 0;   // numbered as we go, so column order still holds
-
-        using (req.Activate())
-            foreach (var root in Roots(hwnd))
-            {
-                AutomationElement cached;
-                // A root that has gone away by the time it is cached is skipped.
-                try { cached = root.GetUpdatedCache(req); }
-                catch { continue; }
-                Rect clip;   // Empty if it wouldn't say
-                try { clip = cached.Cached.BoundingRectangle; }
-                catch { clip = Rect.Empty; }
-
-                void Walk(AutomationElement el, int depth, int block, bool inLink)
-                {
-                    // The caps are checked before counting, so once the node cap or the time
-                    // budget is reached every further call returns at once, and Collect hands back
-                    // whatever runs it has so far.
-                    if (depth > MaxDepth || visited >= MaxNodes || started.Elapsed > Budget) return;
-                    visited++;
-                    ControlType type; string name; Rect f;
-                    try
-                    {
-                        // The root is read even when it reports itself offscreen; below it, an
-                        // offscreen element is dropped together with its whole subtree.
-                        if (el.Cached.IsOffscreen && depth > 0) return;
-                        type = el.Cached.ControlType;
-                        name = el.Cached.Name ?? "";
-                        f = el.Cached.BoundingRectangle;
-                    }
-                    catch (ElementNotAvailableException) { return; }
-                    if (Skip.Contains(type)) return;
-                    // Only things inside the root's own rect. An empty rect
-                    // means the element wouldn't say where it is, so it is
-                    // kept.
-                    if (!f.IsEmpty && !clip.IsEmpty && !f.IntersectsWith(clip))
-                        return;
-
-                    if (type == ControlType.Text)
-                    {
-                        // A text leaf with no rectangle is dropped because Assemble needs a frame
-                        // to group leaves by line.
-                        if (!string.IsNullOrWhiteSpace(name) && !f.IsEmpty)
-                            runs.Add(new Run(name, f, block, inLink));
-                        return;
-                    }
-
-                    // Drafting area is the one thing read whole: take what
-                    // is there ONCE, do not descend and take it per-line.
-                    // An Edit with children is read through its children.
-                    if ((type == ControlType.Document || type == ControlType.Edit)
-                        && SafeFirstChild(walker, el, req) == null)
-                    {
-                        // A single-line input box is left out; a drafting
-                        // area is one run of its own.
-                        if (type == ControlType.Edit && IsInputBox(el, f))
-                            return;
-                        var draft = AreaText(el);
-                        if (!string.IsNullOrWhiteSpace(draft) && !f.IsEmpty)
-                            runs.Add(new Run(draft, f, ++nextBlock, false, Area: true));
-                        return;
-                    }
-
-                    // Text, links and images stay in their parent's block so they join into one
-                    // line. Any other container opens a fresh block. nextBlock is shared by all
-                    // roots, so a popup never reuses a block number from the main window.
-                    int b = Inline.Contains(type) ? block : ++nextBlock;
-                    int before = runs.Count;
-                    var child = SafeFirstChild(walker, el, req);
-                    while (child != null)
-                    {
-                        Walk(child, depth + 1, b, inLink || type == ControlType.Hyperlink);
-                        // This check is repeated after each child so the sibling loop stops early
-                        // instead of fetching siblings that would return at once.
-                        if (visited >= MaxNodes || started.Elapsed > Budget) return;
-                        child = SafeNextSibling(walker, child, req);
-                    }
-                    // The element's own name is used only when nothing beneath it produced a run.
-                    // That covers links and list items whose text lives in Name rather than in
-                    // Text children.
-                    if (runs.Count == before && !string.IsNullOrWhiteSpace(name) && !f.IsEmpty)
-                        if (type == ControlType.Hyperlink || type == ControlType.ListItem
-                            || type == ControlType.DataItem || type == ControlType.Header)
-                            runs.Add(new Run(name, f, b, type == ControlType.Hyperlink));
-                }
-                Walk(cached, 0, 0, false);
-            }
-        return runs;
-    }
-
-    static AutomationElement? SafeFirstChild(TreeWalker w, AutomationElement el, CacheRequest cr)
-    { try { return w.GetFirstChild(el, cr); } catch { return null; } }
-    static AutomationElement? SafeNextSibling(TreeWalker w, AutomationElement el, CacheRequest cr)
-    { try { return w.GetNextSibling(el, cr); } catch { return null; } }
-
-    // A real input box keeps reading as one line; a drafting area reads in
-    // full. A read-only ValuePattern is never an input: it CARRIES the
-    // words. Anything else is an input when it is short.
-    static bool IsInputBox(AutomationElement el, Rect f)
-    {
-        try
-        {
-            // A read-only value holder is never treated as an input, whatever its height.
-            if (el.TryGetCurrentPattern(ValuePattern.Pattern, out var p)
-                && ((ValuePattern)p).Current.IsReadOnly)
-                return false;
-        }
-        catch { }
-        // Height is in screen units. Anything under 48 counts as a single-line box.
-        return f.Height < 48;
-    }
-
-    // The whole text of a drafting area, once: the document range when
-    // there is a TextPattern, otherwise the ValuePattern's value.
-    static string AreaText(AutomationElement el)
-    {
-        try
-        {
-            if (el.TryGetCurrentPattern(TextPattern.Pattern, out var p))
-                return ((TextPattern)p).DocumentRange.GetText(20000) ?? "";
-            if (el.TryGetCurrentPattern(ValuePattern.Pattern, out var v))
-                return ((ValuePattern)v).Current.Value ?? "";
-        }
-        catch { }
-        return "";
-    }
-
-    static List<AutomationElement> Roots(nint hwnd)
-    {
-        var roots = new List<AutomationElement>();
-        try
-        {
-            // If this throws, roots stays empty and Collect returns no runs.
-            var root = AutomationElement.FromHandle(hwnd);
-            roots.Add(root);
-            NativeMethods.GetWindowThreadProcessId(hwnd, out uint pid);
-            var popups = AutomationElement.RootElement.FindAll(TreeScope.Children,
-                new PropertyCondition(AutomationElement.ProcessIdProperty, (int)pid));
-            foreach (AutomationElement p in popups)
-                try
-                {
-                    // The main window is already in the list. Other top-level windows of the same
-                    // process are added as popups unless they report themselves offscreen.
-                    if (!Automation.Compare(p, root) && !p.Current.IsOffscreen) roots.Add(p);
-                }
-                catch { }
-        }
-        catch { }
-        return roots;
-    }
 
     // Joins leaf text back together. Leaves in one block and one visual
     // line join tight; a new block, or a jump to a different line, gets
@@ -359,7 +182,7 @@ public static class ScreenPieces
     // of the second, each moved in by half the shorter run's height
     // (clamped to 8..28), lie within half that height of each other, and
     // the second does not start left of the first.
-    public static bool SameLine(System.Windows.Rect a, System.Windows.Rect b)
+    public static bool SameLine(Rect a, Rect b)
     {
         // Worked example: a is at top 100 with height 20 and b is at top 102 with height 16. Then
         // h = 16, aBottom = 112, bTop = 110 and the gap is 2 < 8, so they share a line. If b's top
@@ -454,5 +277,5 @@ public static class ScreenPieces
     // One leaf of the screen with its place, the block it belongs to,
     // whether it sits inside a link, and whether it is a whole drafting
     // area.
-    public sealed record Run(string Text, Rect Frame, int Block, bool InLink, bool Area = false);
+    public sealed record Run(string Text, Rect Frame, int Block, bool InLink = false, bool Area = false);
 }

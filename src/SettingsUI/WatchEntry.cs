@@ -1,7 +1,3 @@
-using System.Windows.Automation;
-using System.Windows.Controls;
-using Forms = System.Windows.Forms;
-
 namespace Wing.SettingsUI;
 
 /// <summary>

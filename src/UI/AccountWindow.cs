@@ -95,7 +95,7 @@ public sealed class AccountWindow : Window
             Spacing = 12,
             Children =
             {
-                Look.Text("Your account", 22, Look.Ink, family: Look.Serif),
+                Look.Text("Your account", 22, Look.Ink, font: Look.Serif),
                 _notice,
                 _account,
                 Section("Wing on this computer"),

@@ -643,10 +643,9 @@ public sealed class CardWindow : Window
     public void ShowTopUp(string line, Action<string> pick)
     {
         var buy = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        // Each tuple is pack id, reads and price in dollars. For example, the label is "30 reads ·
-        // $5" and pick gets "reads_30".
-        foreach (var (id, reads, dollars) in new[] { ("reads_30", 30, 5), ("reads_65", 65, 10), ("reads_140", 140, 20) })
-            buy.Children.Add(Look.Button(reads + " reads · $" + dollars, primary: false, () => pick(id)));
+        // For example, the label is "30 reads · $5" and pick gets "reads_30".
+        foreach (var pack in Pointing.ReadPacks.All)
+            buy.Children.Add(Look.Button(pack.Label + " · " + pack.Price, primary: false, () => pick(pack.Id)));
 
         _footer.Text = "";
         Set(

@@ -16,7 +16,7 @@ public interface ICardActions
     /// <summary>
     /// The suggestion comes along with the text, so the shell knows which one was copied.
     /// </summary>
-    void Copy(string text, Suggestion from);
+    void Copy(string text, Suggestion? from);
     void Put(Suggestion suggestion);
     /// <summary>Ask about the page behind the window.</summary>
     void AskPage(string question);

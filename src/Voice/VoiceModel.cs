@@ -16,6 +16,8 @@ public static class VoiceModel
     /// </summary>
     public const long Size = 59_707_625;
     public const string Sha256 = "422f1ae452ade6f30a004d7e5c6a43195e4433bc370bf23fac9cc591f01a8898";
+    /// <summary>whisper.cpp's published copy of the model.</summary>
+    public const string Url = "https://huggingface.co/ggerganov/whisper.cpp/resolve/main/ggml-base-q5_1.bin";
 
     public static string Folder => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),

@@ -1,0 +1,18 @@
+using Avalonia;
+
+namespace Wing.Reader;
+
+/// <summary>
+/// What one read of a window gave: its text as the reader's rules assembled it, how it was read,
+/// the window's title, and a browser's page address when it has one.
+/// </summary>
+public sealed record ScreenCapture(string Text, string Via, string Title, string? Url);
+
+/// <summary>One piece of text on the screen and where it sits.</summary>
+public struct TextItem
+{
+    public string Text { get; set; }
+    public Rect Frame { get; set; }
+    public double MidX => Frame.X + Frame.Width / 2;
+    public double MidY => Frame.Y + Frame.Height / 2;
+}

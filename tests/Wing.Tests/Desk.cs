@@ -1,0 +1,117 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Avalonia;
+using Avalonia.Headless;
+using Wing.Reader;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Wing.Tests.TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Wing.Tests;
+
+/// <summary>Wing's own App on Avalonia's headless platform: the windows are real, the screen isn't.</summary>
+public static class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
+        .UseSkia()
+        .UseHarfBuzz()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+        .WithInterFont();
+}
+
+/// <summary>
+/// A GTK window on the test display, from tests/apps/chat.py: a title, lines from each side and
+/// an entry. A line written to it later joins the conversation.
+/// </summary>
+public sealed class ChatWindow : IDisposable
+{
+    readonly Process _process;
+    public AppWindow Window { get; private set; } = null!;
+
+    ChatWindow(Process process) => _process = process;
+
+    public static string Apps => Path.Combine(Root, "tests", "apps");
+
+    public static string Root
+    {
+        get
+        {
+            var dir = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "tests", "apps", "chat.py"))) dir = Path.GetDirectoryName(dir)!;
+            return dir;
+        }
+    }
+
+    public static Task<ChatWindow> OpenAsync(string title, params string[] lines) =>
+        StartAsync(title, "/usr/bin/python3", [Path.Combine(Apps, "chat.py"), title, .. lines]);
+
+    /// <summary>Starts a program and waits until its window is the one in front.</summary>
+    public static async Task<ChatWindow> StartAsync(string title, string file, string[] args)
+    {
+        var info = new ProcessStartInfo(file) { RedirectStandardInput = true, UseShellExecute = false };
+        foreach (var a in args) info.ArgumentList.Add(a);
+        var chat = new ChatWindow(Process.Start(info)!);
+        chat.Window = await FrontAsync(title);
+        return chat;
+    }
+
+    public static async Task<AppWindow> FrontAsync(string title)
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            if (await AtSpiReader.FrontAsync() is { } w && w.App.Title == title) return w;
+            await Task.Delay(150);
+        }
+        throw new TimeoutException("no window in front titled " + title);
+    }
+
+    public void Say(string line)
+    {
+        _process.StandardInput.WriteLine(line);
+        _process.StandardInput.Flush();
+    }
+
+    public void Dispose()
+    {
+        try { _process.Kill(entireProcessTree: true); } catch { }
+        _process.WaitForExit(5000);
+        _process.Dispose();
+    }
+}
+
+/// <summary>The built program, run the way a user runs it.</summary>
+public static class WingProcess
+{
+    static ProcessStartInfo Info(string[] args)
+    {
+        var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "wing.dll"));
+        foreach (var a in args) info.ArgumentList.Add(a);
+        return info;
+    }
+
+    public static Process Start(params string[] args) => Process.Start(Info(args))!;
+
+    public static (int Code, string Out) Run(params string[] args)
+    {
+        using var p = Start(args);
+        var output = p.StandardOutput.ReadToEndAsync();
+        if (!p.WaitForExit(60_000)) { p.Kill(true); throw new TimeoutException("wing " + string.Join(' ', args)); }
+        return (p.ExitCode, output.Result);
+    }
+}
+
+/// <summary>The Wing server stand-in that tests/run started, for the calls only a test makes.</summary>
+public static class Server
+{
+    static readonly HttpClient Http = new() { BaseAddress = new Uri(Settings.Shared.BaseUrlClean) };
+
+    public static async Task<JsonObject> GetAsync(string path) => (await Http.GetFromJsonAsync<JsonObject>(path))!;
+
+    public static async Task<JsonObject> PostAsync(string path, JsonObject body)
+    {
+        var reply = await Http.PostAsJsonAsync(path, body);
+        return (await reply.Content.ReadFromJsonAsync<JsonObject>())!;
+    }
+}
