@@ -153,6 +153,9 @@ public static class AtSpiReader
             .Where(i => i.Text.Length > 0).ToList();
         items = ChatText.ConversationPane(items, frame, composeRect);
         var who = ChatText.ConversationName(items, title);
+        // The header that names who it is with becomes the "Chat:" line, not a message from them.
+        if (walk.Compose is not null && items.OrderBy(i => i.Frame.Top).FirstOrDefault() is { } top && top.Text == who)
+            items.Remove(top);
         items = ChatText.LabelBySide(items, title, composeRect);
         var text = ChatText.Assemble(items);
         // A window with a box to type in is read as a conversation, named for who it is with.

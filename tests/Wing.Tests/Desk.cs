@@ -115,3 +115,39 @@ public static class Server
         return (await reply.Content.ReadFromJsonAsync<JsonObject>())!;
     }
 }
+
+/// <summary>What a window shows: its words, and its buttons to press.</summary>
+public static class Shown
+{
+    public static List<string> Words(Avalonia.Controls.Control root) =>
+        Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(root).OfType<Avalonia.Controls.TextBlock>()
+            .Select(t => t.Text ?? "").Where(t => t.Length > 0).ToList();
+
+    public static Avalonia.Controls.Button Button(Avalonia.Controls.Control root, string label) =>
+        Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(root).OfType<Avalonia.Controls.Button>()
+            .First(b => b.IsVisible && (b.Content as string ?? (b.Content as Avalonia.Controls.TextBlock)?.Text) == label);
+
+    public static void Press(Avalonia.Controls.Control root, string label) =>
+        Button(root, label).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+
+    /// <summary>Waits, letting the UI thread run, until the condition holds.</summary>
+    public static async Task UntilAsync(Func<Task<bool>> condition, string what)
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            if (await condition()) return;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException(what);
+    }
+
+    public static async Task<string?> ClipboardAsync(Avalonia.Controls.Window w) =>
+        await Avalonia.Input.Platform.ClipboardExtensions.TryGetTextAsync(Avalonia.Controls.TopLevel.GetTopLevel(w)!.Clipboard!);
+
+    /// <summary>A new anonymous session, so the free messages start from the full count.</summary>
+    public static async Task FreshAccountAsync()
+    {
+        await Auth.AuthManager.Shared.SignOutAsync();
+        await Auth.AuthManager.Shared.ContinueAnonymouslyAsync();
+    }
+}
