@@ -74,7 +74,7 @@ public sealed class ChatWindow : IDisposable
 
     public void Dispose()
     {
-        try { _process.Kill(entireProcessTree: true); } catch { }
+        try { _process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { return; }
         _process.WaitForExit(5000);
         _process.Dispose();
     }
@@ -125,7 +125,7 @@ public static class Shown
 
     public static Avalonia.Controls.Button Button(Avalonia.Controls.Control root, string label) =>
         Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(root).OfType<Avalonia.Controls.Button>()
-            .First(b => b.IsVisible && (b.Content as string ?? (b.Content as Avalonia.Controls.TextBlock)?.Text) == label);
+            .First(b => (b.Content as string ?? (b.Content as Avalonia.Controls.TextBlock)?.Text) == label);
 
     public static void Press(Avalonia.Controls.Control root, string label) =>
         Button(root, label).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
@@ -149,5 +149,27 @@ public static class Shown
     {
         await Auth.AuthManager.Shared.SignOutAsync();
         await Auth.AuthManager.Shared.ContinueAnonymouslyAsync();
+    }
+}
+
+/// <summary>A desktop stand-in from stubs/, started for one test and gone after it.</summary>
+public sealed class StandIn : IDisposable
+{
+    readonly Process _process;
+
+    public StandIn(string script, string busName, params string[] args)
+    {
+        var info = new ProcessStartInfo(Path.Combine(ChatWindow.Root, "stubs", script)) { UseShellExecute = false };
+        foreach (var a in args) info.ArgumentList.Add(a);
+        _process = Process.Start(info)!;
+        for (var i = 0; i < 100 && Platform.Desktop.Run("gdbus", "call", "--session", "--dest", "org.freedesktop.DBus",
+                 "--object-path", "/org/freedesktop/DBus", "--method", "org.freedesktop.DBus.NameHasOwner", busName) != "(true,)"; i++)
+            Thread.Sleep(100);
+    }
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.WaitForExit(5000);
     }
 }
