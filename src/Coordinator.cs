@@ -214,6 +214,7 @@ public sealed class Coordinator : ICardActions, IAccountActions
                 && _waiting is null && await PresentAsync())
                 await AmbientAsync(front);
         }
+        catch (Exception e) { Log.Write("look: " + e.GetType().Name); }
         finally { _looking = false; }
     }
 
@@ -245,7 +246,8 @@ public sealed class Coordinator : ICardActions, IAccountActions
 
     // MARK: replies
 
-    void OrbClicked()
+    /// <summary>The orb, or its bubble, clicked: what ambient found if it waits, else replies for the chat in front.</summary>
+    public void OrbClicked()
     {
         if (_paused is { } paused && DateTime.UtcNow < _pausedUntil)
         {

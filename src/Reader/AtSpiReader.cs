@@ -29,28 +29,25 @@ public static class AtSpiReader
     const int StateActive = 1, StateEditable = 7, StateFocused = 12, StateMultiLine = 17, StateShowing = 25;
     const string TextInterface = "org.a11y.atspi.Text";
 
-    static Connection? _bus;
-    static readonly SemaphoreSlim Gate = new(1, 1);
+    static string? _address;
 
     /// <summary>
-    /// The accessibility bus, reached through the session bus. Accessibility is switched on first,
-    /// since toolkits publish their trees only once something asks.
+    /// A connection of its own to the accessibility bus, reached through the session bus; the
+    /// caller disposes it. Accessibility is switched on first, since toolkits publish their trees
+    /// only once something asks.
     /// </summary>
     static async Task<Connection> BusAsync()
     {
-        await Gate.WaitAsync();
-        try
+        if (_address is null)
         {
-            if (_bus is not null) return _bus;
             using var session = new Connection(Address.Session);
             await session.ConnectAsync();
             await session.CreateProxy<IA11yStatus>("org.a11y.Bus", "/org/a11y/bus").SetAsync("IsEnabled", true);
-            var address = await session.CreateProxy<IA11yBus>("org.a11y.Bus", "/org/a11y/bus").GetAddressAsync();
-            var bus = new Connection(address);
-            await bus.ConnectAsync();
-            return _bus = bus;
+            _address = await session.CreateProxy<IA11yBus>("org.a11y.Bus", "/org/a11y/bus").GetAddressAsync();
         }
-        finally { Gate.Release(); }
+        var bus = new Connection(_address);
+        await bus.ConnectAsync();
+        return bus;
     }
 
     static T Proxy<T>(Connection bus, string name, ObjectPath path) where T : IDBusObject =>
@@ -64,27 +61,35 @@ public static class AtSpiReader
     {
         try
         {
-            var bus = await BusAsync();
+            using var bus = await BusAsync().WaitAsync(TimeSpan.FromSeconds(3));
             var daemon = Proxy<IBusDaemon>(bus, "org.freedesktop.DBus", "/org/freedesktop/DBus");
             var root = Proxy<IAccessible>(bus, "org.a11y.atspi.Registry", "/org/a11y/atspi/accessible/root");
             foreach (var (name, path) in await root.GetChildrenAsync().WaitAsync(TimeSpan.FromSeconds(3)))
             {
                 try
                 {
-                    var pid = (int)await daemon.GetConnectionUnixProcessIDAsync(name);
-                    if (pid == Environment.ProcessId) continue;
-                    var app = Proxy<IAccessible>(bus, name, path);
-                    foreach (var (wname, wpath) in await app.GetChildrenAsync().WaitAsync(TimeSpan.FromSeconds(1)))
-                    {
-                        var window = Proxy<IAccessible>(bus, wname, wpath);
-                        if (!Has(await window.GetStateAsync(), StateActive)) continue;
-                        return Identify(wname, wpath, pid, await NameAsync(app), await NameAsync(window));
-                    }
+                    // An app that hangs is passed over, not waited for.
+                    if (await ActiveAsync(bus, daemon, name, path).WaitAsync(TimeSpan.FromSeconds(2)) is { } front) return front;
                 }
                 catch (Exception e) when (e is DBusException or TimeoutException) { /* an app that went away or hangs */ }
             }
         }
         catch (Exception e) { Log.Write("front window: " + e.GetType().Name); }
+        return null;
+    }
+
+    /// <summary>An app's active window, unless the app is Wing.</summary>
+    static async Task<AppWindow?> ActiveAsync(Connection bus, IBusDaemon daemon, string name, ObjectPath path)
+    {
+        var pid = (int)await daemon.GetConnectionUnixProcessIDAsync(name);
+        if (pid == Environment.ProcessId) return null;
+        var app = Proxy<IAccessible>(bus, name, path);
+        foreach (var (wname, wpath) in await app.GetChildrenAsync())
+        {
+            var window = Proxy<IAccessible>(bus, wname, wpath);
+            if (Has(await window.GetStateAsync(), StateActive))
+                return Identify(wname, wpath, pid, await NameAsync(app), await NameAsync(window));
+        }
         return null;
     }
 
@@ -94,7 +99,7 @@ public static class AtSpiReader
         var pids = new HashSet<int>();
         try
         {
-            var bus = await BusAsync();
+            using var bus = await BusAsync();
             var daemon = Proxy<IBusDaemon>(bus, "org.freedesktop.DBus", "/org/freedesktop/DBus");
             var root = Proxy<IAccessible>(bus, "org.a11y.atspi.Registry", "/org/a11y/atspi/accessible/root");
             foreach (var (name, _) in await root.GetChildrenAsync())
@@ -139,12 +144,13 @@ public static class AtSpiReader
         if (window.IsPrivate)
             return new Read(new ScreenCapture("", "private", title, null), new ComposeBox(null, default, ""), "", []);
 
-        var bus = await BusAsync();
+        using var bus = await BusAsync();
         var walk = new Walk(bus);
         var root = Proxy<IAccessible>(bus, window.Bus, window.Path);
         Rect frame = default;
         try { frame = await walk.ExtentsAsync(window.Bus, window.Path); } catch (DBusException) { }
-        await walk.VisitAsync(window.Bus, window.Path, 0, 0, false);
+        // The walk stops itself at its budget; an app that stops answering mid-walk is not waited for.
+        await walk.VisitAsync(window.Bus, window.Path, 0, 0, false).WaitAsync(ScreenPieces.Budget * 4);
 
         var composeRect = walk.Compose?.Frame ?? default;
         // The box's own words are the draft, not part of the conversation.
@@ -153,10 +159,11 @@ public static class AtSpiReader
             .Where(i => i.Text.Length > 0).ToList();
         items = ChatText.ConversationPane(items, frame, composeRect);
         var who = ChatText.ConversationName(items, title);
-        // The header that names who it is with becomes the "Chat:" line, not a message from them.
-        if (walk.Compose is not null && items.OrderBy(i => i.Frame.Top).FirstOrDefault() is { } top && top.Text == who)
-            items.Remove(top);
+        var header = items.OrderBy(i => i.Frame.Top).FirstOrDefault();
         items = ChatText.LabelBySide(items, title, composeRect);
+        // The header that names who it is with becomes the "Chat:" line, not a message from them.
+        if (walk.Compose is not null && header.Text is { } named && named == who)
+            items.RemoveAll(i => i.Frame == header.Frame);
         var text = ChatText.Assemble(items);
         // A window with a box to type in is read as a conversation, named for who it is with.
         if (walk.Compose is not null && who is { Length: > 0 })
@@ -174,7 +181,7 @@ public static class AtSpiReader
         if (box.Element is not { } at) return false;
         try
         {
-            var bus = await BusAsync();
+            using var bus = await BusAsync();
             return await Proxy<IEditableText>(bus, at.Bus, at.Path).SetTextContentsAsync(text);
         }
         catch (DBusException e)

@@ -19,6 +19,8 @@ public sealed class Account
     public int FreeUsed { get; set; }
     public int ReadsUsed { get; set; }
     public int PackReads { get; set; }
+    /// <summary>When Wing asked on its own, for the limit on reads it does by itself.</summary>
+    public List<DateTime> AmbientAsks { get; } = new();
     public Dictionary<string, Match> Matches { get; } = new();
     /// <summary>What Wing told the server it did: asks, picks, reports. Export hands it back.</summary>
     public List<JsonObject> History { get; } = new();

@@ -1,7 +1,8 @@
 // A stand-in for the Wing server, so Wing runs and is tested on this machine: sessions, sign-in,
 // plans and paying that always answer unpaid, and replies and answers worked out from what Wing
 // sends. Start it on loopback: dotnet run --project stubs/WingServer -- --urls http://127.0.0.1:8790
-// Environment: WING_STUB_ACCESS_SECONDS sets how long an access token lives (default 900).
+// Environment: WING_STUB_ACCESS_SECONDS sets how long an access token lives (default 900),
+// WING_STUB_AMBIENT_PER_HOUR how many reads Wing may ask for on its own in an hour (default 30).
 using System.Globalization;
 using System.Text.Json.Nodes;
 using WingServer;
@@ -10,6 +11,7 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 
+var ambientPerHour = int.TryParse(Environment.GetEnvironmentVariable("WING_STUB_AMBIENT_PER_HOUR"), out var h) ? h : 30;
 var lifetime = TimeSpan.FromSeconds(int.TryParse(Environment.GetEnvironmentVariable("WING_STUB_ACCESS_SECONDS"), out var s) ? s : 900);
 var store = new Store(lifetime);
 var requests = 0;
@@ -143,8 +145,8 @@ async Task<IResult> FinishAsync(HttpContext c, string field)
     return account is null ? Error(400, "invalid_grant") : Results.Json(store.Issue(account));
 }
 
-app.MapPost("/v1/auth/exchange", (HttpContext c) => FinishAsync(c, "code"));
-app.MapPost("/v1/auth/email/verify", (HttpContext c) => FinishAsync(c, "token"));
+app.MapPost("/v1/auth/exchange", async Task<IResult> (HttpContext c) => await FinishAsync(c, "code"));
+app.MapPost("/v1/auth/email/verify", async Task<IResult> (HttpContext c) => await FinishAsync(c, "token"));
 
 // ---- the account
 
@@ -215,8 +217,16 @@ app.MapPost("/v1/suggest", async (HttpContext c) =>
     var body = await Body(c);
     if ((string?)body["match_id"] is { Length: > 0 } matchId && !a.Matches.ContainsKey(matchId)) return Error(404, "not_found");
     if (Answers.TheirLast((string?)body["screen_text"] ?? "") is null) return Error(422, "nothing_readable");
-    // Reads Wing does on its own never count.
-    if (Spend(a, (string?)body["source"] != "ambient") is { } refused) return refused;
+    // Reads Wing does on its own never count, but there is a limit to how often it may ask.
+    var ambient = (string?)body["source"] == "ambient";
+    if (ambient)
+        lock (store.Gate)
+        {
+            a.AmbientAsks.RemoveAll(t => t < DateTime.UtcNow.AddHours(-1));
+            if (a.AmbientAsks.Count >= ambientPerHour) return Error(429, "auto_limit");
+            a.AmbientAsks.Add(DateTime.UtcNow);
+        }
+    if (Spend(a, !ambient) is { } refused) return refused;
     var id = "r_" + Interlocked.Increment(ref requests);
     var reply = Answers.Suggest(body, (label, app, who) => MatchFor(a, label, app, who), id);
     Remember(a, "suggest", new JsonObject { ["request_id"] = id, ["app"] = (string?)body["app_hint"], ["label"] = (string?)body["label"] });
@@ -256,7 +266,7 @@ app.MapPost("/v1/call/end", async (HttpContext c) =>
     return Results.Json(Answers.CallAdvice(transcript));
 });
 
-app.MapPost("/v1/pocket/refine", async (HttpContext c) => Results.Json(Answers.Refine(await Body(c))));
+app.MapPost("/v1/pocket/refine", async Task<IResult> (HttpContext c) => Results.Json(Answers.Refine(await Body(c))));
 
 app.MapPost("/v1/used", async (HttpContext c) =>
 {

@@ -14,7 +14,7 @@ public class AskTests
         Settings.Shared.ReadAloud = true;
         File.Delete(Spoken);
         using var chat = await ChatWindow.OpenAsync("Amara - Chat", "Amara: Did you book the bistro?");
-        var coordinator = new Coordinator(() => { });
+        var coordinator = Desk.Wing;
 
         await coordinator.AskAsync("What do I say about dinner?");
         var words = Shown.Words(coordinator.Card);
@@ -37,7 +37,7 @@ public class AskTests
     {
         using var portal = new StandIn("screenshot-portal.py", "org.freedesktop.portal.Desktop");
         using var chat = await ChatWindow.OpenAsync("Jo - Chat", "Jo: Which of these shoes?");
-        var coordinator = new Coordinator(() => { });
+        var coordinator = Desk.Wing;
 
         await coordinator.AddPictureAsync();
         Assert.True(Shown.Button(coordinator.Card, "Picture attached  ×").IsVisible);
@@ -57,7 +57,7 @@ public class AskTests
         Environment.SetEnvironmentVariable("DISPLAY", ":55");
         using var portal = new StandIn("screenshot-portal.py", "org.freedesktop.portal.Desktop");
         Environment.SetEnvironmentVariable("DISPLAY", display);
-        var coordinator = new Coordinator(() => { });
+        var coordinator = Desk.Wing;
 
         await coordinator.AddPictureAsync();
         Assert.Contains("The picture didn't come through. Try again.", Shown.Words(coordinator.Card));
@@ -68,7 +68,7 @@ public class AskTests
     public async Task Screens_read_before_go_with_the_question_only_while_the_trail_is_on()
     {
         await Shown.FreshAccountAsync();
-        var coordinator = new Coordinator(() => { });
+        var coordinator = Desk.Wing;
         using (await ChatWindow.OpenAsync("Priya - Chat", "Priya: The deck is due Monday."))
             await coordinator.RepliesAsync();
         coordinator.Card.Hide();

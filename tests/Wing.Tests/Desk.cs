@@ -6,6 +6,8 @@ using Avalonia.Headless;
 using Wing.Reader;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Wing.Tests.TestApp))]
+// One App and one dispatcher for the whole run, as the program has, so the Coordinator's timers keep going.
+[assembly: Avalonia.Headless.AvaloniaTestIsolation(Avalonia.Headless.AvaloniaTestIsolationLevel.PerAssembly)]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Wing.Tests;
@@ -171,5 +173,28 @@ public sealed class StandIn : IDisposable
     {
         _process.Kill();
         _process.WaitForExit(5000);
+    }
+}
+
+public static class Desk
+{
+    static Coordinator? _wing;
+
+    /// <summary>
+    /// The program's one Coordinator, started as App starts it, shared by the tests as the
+    /// program shares it; each test gets its card hidden, so it starts on no page.
+    /// </summary>
+    public static Coordinator Wing
+    {
+        get
+        {
+            if (_wing is null)
+            {
+                _wing = new Coordinator(() => { });
+                _wing.Start();
+            }
+            _wing.Card.Hide();
+            return _wing;
+        }
     }
 }

@@ -14,7 +14,7 @@ public class RepliesTests
         await Shown.FreshAccountAsync();
         using var chat = await ChatWindow.OpenAsync("Amara - Chat",
             "Amara: Are we still on for Friday?", "You: Wouldn't miss it.", "Amara: Did you book the bistro?");
-        var coordinator = new Coordinator(() => { });
+        var coordinator = Desk.Wing;
 
         await coordinator.RepliesAsync();
         var words = Shown.Words(coordinator.Card);
@@ -32,7 +32,7 @@ public class RepliesTests
     public async Task A_window_with_no_conversation_gets_the_not_a_chat_card()
     {
         using var empty = await ChatWindow.OpenAsync("Notes");
-        var coordinator = new Coordinator(() => { });
+        var coordinator = Desk.Wing;
         await coordinator.RepliesAsync();
         Assert.Contains(Shown.Words(coordinator.Card), w => w.EndsWith("isn't a chat"));
     }
@@ -41,7 +41,7 @@ public class RepliesTests
     public async Task Copy_from_this_window_lists_the_pieces_and_copies_the_ticked_ones()
     {
         using var chat = await ChatWindow.OpenAsync("Sam - Chat", "Sam: The keys are under the mat.", "You: Thanks!");
-        var coordinator = new Coordinator(() => { });
+        var coordinator = Desk.Wing;
         await coordinator.CopyFromWindowAsync();
 
         var boxes = Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(coordinator.Card).OfType<CheckBox>().ToList();
@@ -57,7 +57,7 @@ public class RepliesTests
     {
         await Shown.FreshAccountAsync();
         using var chat = await ChatWindow.OpenAsync("Lee - Chat", "Lee: Lunch tomorrow?");
-        var coordinator = new Coordinator(() => { });
+        var coordinator = Desk.Wing;
         for (var i = 0; i < 15; i++)
             await WingApi.Shared.SuggestAsync(new SuggestRequest { Source = "linux_overlay", ScreenText = "Lee: Lunch tomorrow?" });
 
@@ -69,7 +69,7 @@ public class RepliesTests
     [AvaloniaFact]
     public void Each_kind_of_refusal_lands_on_its_own_card()
     {
-        var coordinator = new Coordinator(() => { });
+        var coordinator = Desk.Wing;
         var card = coordinator.Card;
 
         coordinator.ShowFailure(WingApi.Paywall("max", "reads_used", null, canAddReads: true, "2026-05-16"));
