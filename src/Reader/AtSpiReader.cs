@@ -82,7 +82,7 @@ public static class AtSpiReader
     static async Task<AppWindow?> ActiveAsync(Connection bus, IBusDaemon daemon, string name, ObjectPath path)
     {
         var pid = (int)await daemon.GetConnectionUnixProcessIDAsync(name);
-        if (pid == Environment.ProcessId) return null;
+        if (IsWing(pid)) return null;
         var app = Proxy<IAccessible>(bus, name, path);
         foreach (var (wname, wpath) in await app.GetChildrenAsync())
         {
@@ -91,6 +91,23 @@ public static class AtSpiReader
                 return Identify(wname, wpath, pid, await NameAsync(app), await NameAsync(window));
         }
         return null;
+    }
+
+    /// <summary>
+    /// Whether a process is Wing: this one, another started from the same program, or one the
+    /// .NET host runs from this assembly.
+    /// </summary>
+    static bool IsWing(int pid)
+    {
+        if (pid == Environment.ProcessId) return true;
+        try
+        {
+            var exe = new FileInfo($"/proc/{pid}/exe").LinkTarget;
+            if (exe == Environment.ProcessPath && Path.GetFileName(exe) != "dotnet") return true;
+            return File.ReadAllText($"/proc/{pid}/cmdline").Split('\0').Contains(typeof(AtSpiReader).Assembly.Location);
+        }
+        catch (IOException) { return false; }
+        catch (UnauthorizedAccessException) { return false; }
     }
 
     /// <summary>The processes of every app on the accessibility bus: the ones Wing can read.</summary>
@@ -205,6 +222,7 @@ public static class AtSpiReader
         readonly Stopwatch _started = Stopwatch.StartNew();
         int _visited;
         int _nextBlock;
+        bool? _focused;
 
         public List<ScreenPieces.Run> Runs { get; } = new();
         public ComposeBox? Compose { get; private set; }
@@ -264,8 +282,12 @@ public static class AtSpiReader
             if (!string.IsNullOrWhiteSpace(text) && frame.Width > 0 && frame.Height > 0)
                 Runs.Add(run = new ScreenPieces.Run(text, frame, area ? ++_nextBlock : b, inLink || role == AtSpiRole.Link, area));
 
-            if (editable && Has(states, StateFocused) && Compose is null)
+            // The focused box is the one typed in. A window that has lost focus to Wing's own
+            // keeps no focus state, so its lowest box stands in for it.
+            var focused = Has(states, StateFocused);
+            if (editable && _focused is null && (focused || frame.Top >= (Compose?.Frame.Top ?? double.MinValue)))
             {
+                if (focused) _focused = true;
                 Compose = new ComposeBox((name, path), frame, text);
                 ComposeRun = run;
             }

@@ -32,7 +32,9 @@ public static class Answers
     public static string Topic(string said)
     {
         var words = Regex.Matches(said, @"[\p{L}\p{N}']+").Select(m => m.Value).Where(w => !Small.Contains(w)).ToList();
-        return words.OrderByDescending(w => w.Length).FirstOrDefault() ?? "that";
+        // The longest, and of those the latest: a line usually ends on what it is about.
+        return words.Select((w, i) => (w, i)).OrderByDescending(x => x.w.Length).ThenByDescending(x => x.i)
+            .Select(x => x.w).FirstOrDefault() ?? "that";
     }
 
     static string Name(string who) => who is "Them" or "" ? "" : who.Split(' ')[0];

@@ -44,7 +44,9 @@ public class VoiceTests
         await coordinator.ToggleVoiceAsync();
         Assert.Contains("Listening.", Shown.Words(coordinator.Card));
         Assert.Equal("Stop", Shown.Button(coordinator.Card, "Stop").Content);
-        Play(Sound(2));
+        // The recorder is given a moment to start before there is something to hear.
+        await Task.Delay(700);
+        Play(Sound(3));
 
         await coordinator.ToggleVoiceAsync();
         // What the tiny model hears is one of its own words, "w" and a number, and that is what is asked.
@@ -62,6 +64,7 @@ public class VoiceTests
 
         await coordinator.CallAsync();
         Assert.Equal("On a call. Choose Start or end a call again when it's over.", Avalonia.Controls.ToolTip.GetTip(coordinator.Orb));
+        await Task.Delay(700);
         Play(Sound(3));
         await coordinator.CallAsync();
         var words = Shown.Words(coordinator.Card);
