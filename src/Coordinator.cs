@@ -274,8 +274,9 @@ public sealed class Coordinator : ICardActions, IAccountActions
 
     public async Task RepliesAsync()
     {
-        _card.Present();
+        // The window in front is taken before the card takes focus from it.
         var window = await FrontWindowAsync();
+        _card.Present();
         if (window is null)
         {
             _card.About(null);
@@ -371,8 +372,8 @@ public sealed class Coordinator : ICardActions, IAccountActions
     /// <summary>The front window's pieces, to tick and copy.</summary>
     public async Task CopyFromWindowAsync()
     {
-        _card.Present();
         var window = await FrontWindowAsync();
+        _card.Present();
         if (window is null)
         {
             _card.About(null);
@@ -410,10 +411,10 @@ public sealed class Coordinator : ICardActions, IAccountActions
     /// <summary>A question about the page behind the card, read now unless the card is already about one.</summary>
     public async Task AskAsync(string question)
     {
+        var window = _page is null ? await FrontWindowAsync() : null;
         _card.Present();
         if (_page is null)
         {
-            var window = await FrontWindowAsync();
             if (window is not null)
             {
                 var read = window.IsPrivate
@@ -694,11 +695,7 @@ public sealed class Coordinator : ICardActions, IAccountActions
         _account?.Update(State());
     }
 
-    static string Failed(Exception e) => e switch
-    {
-        AuthException a => a.Message,
-        _ => WingException.Wrap(e) is var w && w.Kind == WingErrorKind.Http ? w.Message : WingException.Wrap(e).Body,
-    };
+    static string Failed(Exception e) => e is AuthException a ? a.Message : WingException.Wrap(e).Body;
 
     public void SignInGoogle() => _ = SignInGoogleAsync();
 
