@@ -162,6 +162,9 @@ public sealed class Coordinator : ICardActions, IAccountActions
     /// <summary>Every start: the shortcuts, Ctrl twice, and on the first run the welcome.</summary>
     async Task IntegrateAsync()
     {
+        // The autostart entry follows the saved choice, so the switch tells the truth and the
+        // entry names the program that is running.
+        Desktop.SetAutostart(_settings.StartWithWindows);
         var (shortcut, ctrl) = await Task.Run(() => (Desktop.RegisterShortcut(), DoubleCtrl.Set().State));
         _shortcutSet = shortcut;
         Desktop.Ctrl = ctrl;
