@@ -88,6 +88,54 @@ public class AccountTests
         await Shown.UntilAsync(() => Task.FromResult(File.ReadAllText(Opened).Contains("/portal/")), "the portal never opened");
     }
 
+    /// <summary>A second server stand-in whose access tokens live two seconds, so every call spends a refresh token.</summary>
+    static System.Diagnostics.Process ShortLivedServer(string url)
+    {
+        var info = new System.Diagnostics.ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
+        info.ArgumentList.Add(Path.Combine(ChatWindow.Root, "stubs", "WingServer", "bin", "Debug", "net10.0", "WingServer.dll"));
+        info.ArgumentList.Add("--urls");
+        info.ArgumentList.Add(url);
+        info.Environment["WING_STUB_ACCESS_SECONDS"] = "2";
+        var server = System.Diagnostics.Process.Start(info)!;
+        using var http = new HttpClient();
+        for (var i = 0; i < 100; i++, Thread.Sleep(100))
+            try { if (http.GetAsync(url + "/health").Result.IsSuccessStatusCode) break; } catch (AggregateException) { }
+        return server;
+    }
+
+    static async Task<string> IdAsync() => (await Api.WingApi.Shared.ExportAsync()).GetProperty("id").GetString()!;
+
+    [AvaloniaFact]
+    public async Task Tokens_that_run_out_are_rotated_on_the_same_account_and_a_forgotten_session_starts_anew()
+    {
+        var url = "http://127.0.0.1:" + Random.Shared.Next(20000, 40000);
+        var kept = Settings.Shared.BaseUrl;
+        var server = ShortLivedServer(url);
+        try
+        {
+            Settings.Shared.BaseUrl = url;
+            await Shown.FreshAccountAsync();
+            var id = await IdAsync();
+            // Each call refreshes first; a refresh token used twice would end the session.
+            for (var i = 0; i < 3; i++) Assert.Equal(id, await IdAsync());
+
+            // The server forgets every session: the next call finds its refresh token refused and
+            // is signed out; the one after starts a new anonymous session.
+            server.Kill();
+            server.WaitForExit();
+            server = ShortLivedServer(url);
+            var ended = await Assert.ThrowsAsync<Api.WingException>(IdAsync);
+            Assert.Equal(Api.WingErrorKind.SignedOut, ended.Kind);
+            Assert.NotEqual(id, await IdAsync());
+        }
+        finally
+        {
+            server.Kill();
+            Settings.Shared.BaseUrl = kept;
+            await Shown.FreshAccountAsync();
+        }
+    }
+
     [AvaloniaFact]
     public async Task A_malformed_claim_code_is_refused_without_asking()
     {

@@ -29,6 +29,25 @@ public class RepliesTests
     }
 
     [AvaloniaFact]
+    public async Task A_person_the_server_no_longer_knows_is_dropped_and_the_ask_goes_through()
+    {
+        await Shown.FreshAccountAsync();
+        using var chat = await ChatWindow.OpenAsync("Noor - Chat", "Noor: Did the parcel arrive?");
+        var coordinator = Desk.Wing;
+        await coordinator.RepliesAsync();
+        var first = (string)(await WingApi.Shared.ExportAsync()).GetProperty("matches")[0].GetProperty("id").GetString()!;
+
+        // The person is unlinked elsewhere; the next ask still carries the old match.
+        await WingApi.Shared.UnlinkAsync(first, chat.Window.App.Key);
+        coordinator.Card.Hide();
+        await coordinator.RepliesAsync();
+        Assert.Contains("Noor asked: \u201cDid the parcel arrive?\u201d", Shown.Words(coordinator.Card));
+        var matches = (await WingApi.Shared.ExportAsync()).GetProperty("matches");
+        Assert.Equal(1, matches.GetArrayLength());
+        Assert.NotEqual(first, matches[0].GetProperty("id").GetString());
+    }
+
+    [AvaloniaFact]
     public async Task A_window_with_no_conversation_gets_the_not_a_chat_card()
     {
         using var empty = await ChatWindow.OpenAsync("Notes");
