@@ -420,9 +420,8 @@ public sealed class Coordinator : ICardActions, IAccountActions
         {
             if (window is not null)
             {
-                var read = window.IsPrivate
-                    ? new Read(new ScreenCapture("", "private", window.App.Title, null), new ComposeBox(null, default, ""), "", [])
-                    : await AtSpiReader.ReadAsync(window);
+                // A private window's read is empty: the reader doesn't walk it.
+                var read = await AtSpiReader.ReadAsync(window);
                 _page = (window, read, window.IsPrivate ? null : Note(window, read));
                 _card.About(NameOf(window), window.IsPrivate);
                 _card.ResetPrompt();

@@ -163,7 +163,6 @@ public static class AtSpiReader
 
         using var bus = await BusAsync();
         var walk = new Walk(bus);
-        var root = Proxy<IAccessible>(bus, window.Bus, window.Path);
         Rect frame = default;
         try { frame = await walk.ExtentsAsync(window.Bus, window.Path); } catch (DBusException) { }
         // The walk stops itself at its budget; an app that stops answering mid-walk is not waited for.
