@@ -111,6 +111,9 @@ public class AccountTests
         var url = "http://127.0.0.1:" + Random.Shared.Next(20000, 40000);
         var kept = Settings.Shared.BaseUrl;
         var server = ShortLivedServer(url);
+        // An open account window refreshes after every rotation; with tokens this short, each of
+        // those refreshes rotates again, without end, and spends the tokens this test holds.
+        Desk.Wing.Account?.Close();
         try
         {
             Settings.Shared.BaseUrl = url;
