@@ -278,7 +278,7 @@ public static class AtSpiReader
             var area = editable || (role == AtSpiRole.Text && Has(states, StateMultiLine));
             var b = ScreenPieces.Inline.Contains(role) ? block : ++_nextBlock;
             ScreenPieces.Run? run = null;
-            if (!string.IsNullOrWhiteSpace(text) && frame.Width > 0 && frame.Height > 0)
+            if (!string.IsNullOrWhiteSpace(text) && !frame.IsEmpty)
                 Runs.Add(run = new ScreenPieces.Run(text, frame, area ? ++_nextBlock : b, inLink || role == AtSpiRole.Link, area));
 
             // The focused box is the one typed in. A window that has lost focus to Wing's own

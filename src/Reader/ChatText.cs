@@ -165,7 +165,7 @@ public static class ChatText {
     public static List<TextItem> ConversationPane(List<TextItem> items, Rect windowFrame, Rect composeRect)
     {
         var edge = composeRect;
-        if (edge.Width <= 0 || edge.Height <= 0)
+        if (edge.IsEmpty)
         {
             // No compose rect given: use the lowest item that looks like a compose box.
             var anchors = items.Where(LooksLikeCompose).ToList();
@@ -178,7 +178,7 @@ public static class ChatText {
         // Cut only if some item wider than 80 ends wholly left of the edge.
         if (!items.Any(i => i.Frame.Right < leftEdge && i.Frame.Width > 80)) return items; // no left column → nothing to cut
         // An edge within 60 px of the window's left side leaves no room for a sidebar.
-        if (windowFrame.Width > 0 && windowFrame.Height > 0 && leftEdge <= windowFrame.Left + 60) return items;       // conversation already starts at the window's edge
+        if (!windowFrame.IsEmpty && leftEdge <= windowFrame.Left + 60) return items;       // conversation already starts at the window's edge
         // Items are kept by their centre, so one straddling the edge survives if most of it is
         // right of the edge.
         return items.Where(i => i.MidX >= leftEdge).ToList();
@@ -194,7 +194,7 @@ public static class ChatText {
         // unchanged.
         if (items.Any(i => i.Text.StartsWith("You: "))) return items;
         var c = composeRect;
-        if (c.Width <= 0 || c.Height <= 0) { var box = items.FirstOrDefault(LooksLikeCompose); if (box.Frame.Width <= 0 || box.Frame.Height <= 0) return items; c = box.Frame; }
+        if (c.IsEmpty) { var box = items.FirstOrDefault(LooksLikeCompose); if (box.Frame.IsEmpty) return items; c = box.Frame; }
         // Min and Max below throw on an empty sequence.
         if (items.Count == 0) return items;
         // The middle of the items' horizontal span separates the two sides.

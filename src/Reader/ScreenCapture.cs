@@ -16,3 +16,13 @@ public struct TextItem
     public double MidX => Frame.X + Frame.Width / 2;
     public double MidY => Frame.Y + Frame.Height / 2;
 }
+
+/// <summary>What the reader's rules ask of a rect that WPF's Rect answered itself.</summary>
+public static class RectExtensions
+{
+    extension(Rect r)
+    {
+        /// <summary>No area: a rect never given, such as a window with no compose box's, is default.</summary>
+        public bool IsEmpty => r.Width <= 0 || r.Height <= 0;
+    }
+}
