@@ -300,12 +300,13 @@ public sealed class Coordinator : ICardActions, IAccountActions
             var read = await AtSpiReader.ReadAsync(window);
             var key = Note(window, read);
             var label = Label(window, read);
+            var matchKey = MatchKey(window, label);
             var context = new RequestContext(_settings.Source, read.Capture.Text, window.App.Key, label,
-                MatchId: _matches.GetValueOrDefault(window.App.Key + "|" + label),
+                MatchId: _matches.GetValueOrDefault(matchKey),
                 Draft: read.Compose.IsEmpty ? null : read.Compose.Value,
                 Selection: read.Selection.Length == 0 ? null : read.Selection);
             var reply = await WingApi.Shared.SuggestAsync(SuggestRequest.From(context, _settings.IntentOrNull));
-            if (reply.Match?.Id is { Length: > 0 } match) _matches[window.App.Key + "|" + label] = match;
+            if (reply.Match?.Id is { Length: > 0 } match) _matches[matchKey] = match;
             _page = (window, read, key);
             _reply = reply;
             _card.ResetPrompt();
@@ -320,6 +321,9 @@ public sealed class Coordinator : ICardActions, IAccountActions
     /// <summary>Who a read is with, else the window's title.</summary>
     static string Label(AppWindow w, Read read) =>
         ContextTrail.Who(read.Capture.Text, w.App.Title, AmbientPolicy.IsBrowser(w.App.Key)) ?? w.App.Title;
+
+    /// <summary>Where the server's match id for a conversation is kept: its app and who it is with.</summary>
+    static string MatchKey(AppWindow w, string label) => w.App.Key + "|" + label;
 
     /// <summary>The read goes in the trail when the trail is on; its key, or null.</summary>
     string? Note(AppWindow w, Read read) => _settings.TrailOn
@@ -428,6 +432,7 @@ public sealed class Coordinator : ICardActions, IAccountActions
             }
         }
         var page = _page;
+        var name = page is { } n ? NameOf(n.Window) : null;
         _card.ShowLoading("Thinking about it…");
         try
         {
@@ -440,18 +445,18 @@ public sealed class Coordinator : ICardActions, IAccountActions
                 ScreenText = Limits.NewestEnd(text),
                 AppHint = page?.Window.App.Key ?? "",
                 Label = label,
-                MatchId = page is { } q ? _matches.GetValueOrDefault(q.Window.App.Key + "|" + label) : null,
+                MatchId = page is { } q ? _matches.GetValueOrDefault(MatchKey(q.Window, label)) : null,
                 Recent = _settings.TrailOn ? _trail.Recent(page?.Key ?? "", text) : null,
                 Image = _picture,
             };
             var answer = await WingApi.Shared.AdviceAsync(body);
             if (_settings.TrailOn) _trail.NoteAsked(question, page?.Key);
-            _card.ShowAnswer(answer, question, page is { } a ? NameOf(a.Window) : "");
+            _card.ShowAnswer(answer, question, name ?? "");
             if (_settings.ReadAloud) ReadAloud.Say(answer.Answer);
         }
         catch (Exception e)
         {
-            ShowFailure(WingException.Wrap(e).WithApp(page is { } f ? NameOf(f.Window) : null));
+            ShowFailure(WingException.Wrap(e).WithApp(name));
         }
     }
 
@@ -625,7 +630,7 @@ public sealed class Coordinator : ICardActions, IAccountActions
     {
         var label = Label(hit.Window, hit.Read);
         var context = new RequestContext("ambient", hit.Read.Capture.Text, hit.Window.App.Key, label,
-            MatchId: _matches.GetValueOrDefault(hit.Window.App.Key + "|" + label));
+            MatchId: _matches.GetValueOrDefault(MatchKey(hit.Window, label)));
         try
         {
             var reply = await WingApi.Shared.SuggestAsync(SuggestRequest.From(context, _settings.IntentOrNull));
