@@ -39,7 +39,7 @@ public static class Answers
 
     static string Name(string who) => who is "Them" or "" ? "" : who.Split(' ')[0];
 
-    public static JsonObject Suggest(JsonObject body, Func<string, string, string, Match> match, string requestId)
+    public static JsonObject Suggest(JsonObject body, Func<string, string, Match> match, string requestId)
     {
         var screen = (string?)body["screen_text"] ?? "";
         var last = TheirLast(screen);
@@ -68,7 +68,7 @@ public static class Answers
             ["read"] = $"{(name.Length > 0 ? name : "They")} {(asks ? "asked" : "said")}: \u201c{said}\u201d",
             ["next_move"] = asks ? $"Answer about {topic}, then ask something back." : $"Pick up on {topic} and keep it going.",
             ["suggestions"] = suggestions,
-            ["match"] = Json(match((string?)body["label"] ?? who, (string?)body["app_hint"] ?? "", who)),
+            ["match"] = Json(match((string?)body["label"] ?? who, (string?)body["app_hint"] ?? "")),
         };
         if (((string?)body["draft"])?.Trim() is { Length: > 0 } draft)
         {

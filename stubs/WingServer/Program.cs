@@ -196,7 +196,7 @@ app.MapGet("/v1/export", (HttpContext c) =>
 
 // ---- asking
 
-Match MatchFor(Account a, string label, string app, string who)
+Match MatchFor(Account a, string label, string app)
 {
     lock (store.Gate)
     {
@@ -228,7 +228,7 @@ app.MapPost("/v1/suggest", async (HttpContext c) =>
         }
     if (Spend(a, !ambient) is { } refused) return refused;
     var id = "r_" + Interlocked.Increment(ref requests);
-    var reply = Answers.Suggest(body, (label, app, who) => MatchFor(a, label, app, who), id);
+    var reply = Answers.Suggest(body, (label, app) => MatchFor(a, label, app), id);
     Remember(a, "suggest", new JsonObject { ["request_id"] = id, ["app"] = (string?)body["app_hint"], ["label"] = (string?)body["label"] });
     return Results.Json(reply);
 });
