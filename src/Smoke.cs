@@ -175,17 +175,18 @@ namespace Wing
 
         // ------------------------------------------------------------ windows
 
-        /// <summary>The windows draw on Avalonia's headless platform, so no display is needed.</summary>
+        /// <summary>Wing's App on Avalonia's headless platform: the windows are real and drawn, with no display.</summary>
+        public static AppBuilder Headless() => AppBuilder.Configure<App>()
+            .UseSkia()
+            .UseHarfBuzz()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            .WithInterFont();
+
         private static void Draw()
         {
             if (_drawing) return;
             _drawing = true;
-            AppBuilder.Configure<App>()
-                .UseSkia()
-                .UseHarfBuzz()
-                .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-                .WithInterFont()
-                .SetupWithoutStarting();
+            Headless().SetupWithoutStarting();
         }
 
         private static string Snap(Window w, string file)

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Avalonia;
-using Avalonia.Headless;
 using Wing.Reader;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Wing.Tests.TestApp))]
@@ -15,11 +14,7 @@ namespace Wing.Tests;
 /// <summary>Wing's own App on Avalonia's headless platform: the windows are real, the screen isn't.</summary>
 public static class TestApp
 {
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
-        .UseSkia()
-        .UseHarfBuzz()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-        .WithInterFont();
+    public static AppBuilder BuildAvaloniaApp() => Smoke.Headless();
 }
 
 /// <summary>
