@@ -93,12 +93,14 @@ public sealed class Billing
     {
         try
         {
-            // On failure State keeps its previous value.
+            // On failure State keeps its previous value, unless no one is signed in to have it.
             State = await WingApi.Shared.BillingAsync();
         }
         catch (Exception e)
         {
-            Log.Write("billing state: " + WingException.Wrap(e).Message);
+            var w = WingException.Wrap(e);
+            if (w.Kind == WingErrorKind.SignedOut) State = null;
+            Log.Write("billing state: " + w.Message);
         }
     }
 

@@ -58,7 +58,6 @@ public sealed class Coordinator : ICardActions, IAccountActions
     /// <summary>The other person's last line in each conversation ambient has seen.</summary>
     readonly Dictionary<string, string> _seen = new();
     (SuggestResponse Reply, AppWindow Window, Read Read)? _waiting;
-    WingException? _paused;
     DateTime _pausedUntil;
 
     public Coordinator(Action quit)
@@ -252,12 +251,6 @@ public sealed class Coordinator : ICardActions, IAccountActions
     /// <summary>The orb, or its bubble, clicked: what ambient found if it waits, else replies for the chat in front.</summary>
     public void OrbClicked()
     {
-        if (_paused is { } paused && DateTime.UtcNow < _pausedUntil)
-        {
-            _card.ShowError(paused.Title, paused.Body);
-            _card.Present();
-            return;
-        }
         if (_waiting is { } waiting)
         {
             // What ambient already asked is shown, not asked again.
@@ -651,8 +644,9 @@ public sealed class Coordinator : ICardActions, IAccountActions
             var w = WingException.Wrap(e);
             if (w.Kind == WingErrorKind.AutoLimit)
             {
-                _paused = w;
+                // Only Wing's own reads pause; the orb says so once, and a click still gets replies.
                 _pausedUntil = DateTime.UtcNow + TimeSpan.FromMinutes(30);
+                _orb.Settle(w.Title + " — " + w.Body);
             }
             else Log.Write("ambient: " + w.Kind);
         }

@@ -204,6 +204,9 @@ public sealed class OrbWindow : Window
             Math.Clamp(x, work.X, Math.Max(work.X, work.Right - px)),
             Math.Clamp(y, work.Y, Math.Max(work.Y, work.Bottom - px)));
         Show();
+        // Shown again after a hide, the window manager no longer keeps it above; lift it again.
+        Topmost = false;
+        Topmost = true;
     }
 
     static MenuItem Item(string header, Action act)

@@ -86,6 +86,14 @@ public class AccountTests
         // A paid plan's See plans is Manage plan: the portal.
         await coordinator.SeePlansAsync();
         await Shown.UntilAsync(() => Task.FromResult(File.ReadAllText(Opened).Contains("/portal/")), "the portal never opened");
+
+        // Signed out, the plan that belonged to the session is gone from the window.
+        coordinator.OpenAccount();
+        await Shows(coordinator.Account!, "Wing Pro");
+        await coordinator.SignOutAsync();
+        await Shown.UntilAsync(() => Task.FromResult(!Shown.Words(coordinator.Account!).Contains("Wing Pro")), "still shows Wing Pro");
+        Assert.Contains("Free", Shown.Words(coordinator.Account!));
+        Assert.NotNull(Shown.Button(coordinator.Account!, "See plans"));
     }
 
     /// <summary>A second server stand-in whose access tokens live two seconds, so every call spends a refresh token.</summary>

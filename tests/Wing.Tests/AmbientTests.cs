@@ -46,14 +46,14 @@ public class AmbientTests
         coordinator.SetAmbient(true);
         await SeenAsync(coordinator, chat);
 
-        // Asking on its own too often pauses it, and the orb's click says so.
+        // Asking on its own too often pauses it: the orb says so, and its click still gets replies.
         for (var i = 0; i < 30; i++)
             try { await WingApi.Shared.SuggestAsync(new SuggestRequest { Source = "ambient", ScreenText = "Rosa: hello there" }); }
             catch (WingException) { break; }
         chat.Say("Rosa: Are you there?");
-        await Task.Delay(5000);
+        await Says(coordinator, "Paused for now");
         coordinator.OrbClicked();
-        Assert.Contains("Paused for now", Shown.Words(coordinator.Card));
+        await Shown.UntilAsync(() => Task.FromResult(Shown.Words(coordinator.Card).Contains("Rosa asked: \u201cAre you there?\u201d")), "no replies while paused");
         coordinator.SetWatch("*", false);
     }
 
