@@ -10,11 +10,11 @@ namespace Wing.Reader;
 /// <summary>The AT-SPI role numbers the reader tells apart.</summary>
 public static class AtSpiRole
 {
-    public const uint Calendar = 5, CheckBox = 7, ComboBox = 11, Dialog = 16, Frame = 23, Image = 27,
+    public const uint Calendar = 5, CheckBox = 7, ComboBox = 11, Image = 27,
         Label = 29, ListItem = 32, Menu = 33, MenuBar = 34, MenuItem = 35, PageTab = 37, PasswordText = 40,
         PopupMenu = 41, ProgressBar = 42, PushButton = 43, RadioButton = 44, ScrollBar = 48, Separator = 50,
         Slider = 51, SpinButton = 52, StatusBar = 54, TableCell = 56, Text = 61, ToggleButton = 62,
-        ToolBar = 63, ToolTip = 64, Window = 69, Heading = 83, Entry = 79, Paragraph = 73, Link = 88,
+        ToolBar = 63, ToolTip = 64, Heading = 83, Link = 88,
         DocumentWeb = 95, TitleBar = 104, Static = 116;
 }
 
@@ -159,7 +159,7 @@ public static class AtSpiReader
     {
         var title = window.App.Title;
         if (window.IsPrivate)
-            return new Read(new ScreenCapture("", "private", title, null), new ComposeBox(null, default, ""), "", []);
+            return new Read(new ScreenCapture("", null), new ComposeBox(null, default, ""), "", []);
 
         using var bus = await BusAsync();
         var walk = new Walk(bus);
@@ -186,7 +186,7 @@ public static class AtSpiReader
             text = "Chat: " + who + "\n" + text;
         Log.LastRead(window.AppName, text);
 
-        var capture = new ScreenCapture(text, "atspi", title, walk.Url);
+        var capture = new ScreenCapture(text, walk.Url);
         var pieces = ScreenPieces.Assemble(walk.Runs, title);
         return new Read(capture, walk.Compose ?? new ComposeBox(null, default, ""), walk.Selection, pieces);
     }
@@ -278,7 +278,8 @@ public static class AtSpiReader
             var area = editable || (role == AtSpiRole.Text && Has(states, StateMultiLine));
             var b = ScreenPieces.Inline.Contains(role) ? block : ++_nextBlock;
             ScreenPieces.Run? run = null;
-            if (!string.IsNullOrWhiteSpace(text) && !frame.IsEmpty)
+            // A single-line input box (editable, under 48 high) is left out; a drafting area is one run of its own.
+            if (!string.IsNullOrWhiteSpace(text) && !frame.IsEmpty && !(editable && frame.Height < 48))
                 Runs.Add(run = new ScreenPieces.Run(text, frame, area ? ++_nextBlock : b, inLink || role == AtSpiRole.Link, area));
 
             // The focused box is the one typed in. A window that has lost focus to Wing's own

@@ -3,10 +3,10 @@ using Avalonia;
 namespace Wing.Reader;
 
 /// <summary>
-/// What one read of a window gave: its text as the reader's rules assembled it, how it was read,
-/// the window's title, and a browser's page address when it has one.
+/// What one read of a window gave: its text as the reader's rules assembled it, and a browser's
+/// page address when it has one.
 /// </summary>
-public sealed record ScreenCapture(string Text, string Via, string Title, string? Url);
+public sealed record ScreenCapture(string Text, string? Url);
 
 /// <summary>One piece of text on the screen and where it sits.</summary>
 public struct TextItem

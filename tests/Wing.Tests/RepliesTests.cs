@@ -61,9 +61,13 @@ public class RepliesTests
     {
         using var chat = await ChatWindow.OpenAsync("Sam - Chat", "Sam: The keys are under the mat.", "You: Thanks!");
         var coordinator = Desk.Wing;
+        // A draft in the one-line message box is the compose box's, not a piece to copy.
+        Assert.True(await AtSpiReader.WriteAsync((await AtSpiReader.ReadAsync(chat.Window)).Compose, "my unsent draft"));
+        await Shown.UntilAsync(async () => (await AtSpiReader.ReadAsync(chat.Window)).Compose.Value == "my unsent draft", "the draft never reached the box");
         await coordinator.CopyFromWindowAsync();
 
         var boxes = Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(coordinator.Card).OfType<CheckBox>().ToList();
+        Assert.DoesNotContain(boxes, b => ((TextBlock)b.Content!).Text!.Contains("my unsent draft"));
         var keys = boxes.Single(b => ((TextBlock)b.Content!).Text!.Contains("The keys are under the mat."));
         keys.IsChecked = true;
         Shown.Press(coordinator.Card, "Copy");
