@@ -142,18 +142,4 @@ public static class Answers
             ["do_next"] = new JsonArray($"How do I follow up on {topic}?", "What did I miss?"),
         };
     }
-
-    public static JsonObject Chat(string message) => new()
-    {
-        ["reply"] = $"On {Topic(message)}: say it in one line, then ask what they think.",
-    };
-
-    /// <summary>The slips that mention any word of the instruction; all of them when none does.</summary>
-    public static JsonObject Refine(JsonObject body)
-    {
-        var slips = (body["slips"] as JsonArray)?.Select(s => (string?)s ?? "").ToList() ?? [];
-        var words = Regex.Matches((string?)body["instruction"] ?? "", @"\p{L}{4,}").Select(m => m.Value).ToList();
-        var kept = slips.Where(s => words.Any(w => s.Contains(w, StringComparison.OrdinalIgnoreCase))).ToList();
-        return new JsonObject { ["slips"] = new JsonArray((kept.Count > 0 ? kept : slips).Select(s => (JsonNode)s).ToArray()) };
-    }
 }

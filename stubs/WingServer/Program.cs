@@ -86,6 +86,9 @@ IResult? Spend(Account a, bool counts)
     }
 }
 
+// Talk with Wing (questions, a call's advice) is unlimited on a paid plan; on Free each is one of its messages.
+bool TalkCounts(Account a) => a.Plan == "free";
+
 void Remember(Account a, string what, JsonObject detail)
 {
     detail["what"] = what;
@@ -107,8 +110,6 @@ app.MapPost("/v1/auth/logout", async (HttpContext c) =>
     store.EndSession(Bearer(c), (string?)(await Body(c))["refresh_token"]);
     return Results.Json(new JsonObject { ["ok"] = true });
 });
-
-app.MapGet("/v1/auth/providers", () => Results.Json(new JsonObject { ["providers"] = new JsonArray("google", "email") }));
 
 app.MapPost("/v1/auth/google/start", async (HttpContext c) =>
 {
@@ -170,15 +171,6 @@ app.MapDelete("/v1/me", (HttpContext c) =>
     return Results.Json(new JsonObject { ["deleted"] = true, ["cancel_in_store"] = stores });
 });
 
-app.MapGet("/v1/me/quota", (HttpContext c) =>
-{
-    var a = Me(c);
-    var line = a.Plan == "free"
-        ? $"{Math.Max(0, FreeMessages - a.FreeUsed)} of {FreeMessages} messages left on Free."
-        : $"{Math.Max(0, monthly[a.Plan] - a.ReadsUsed)} of {monthly[a.Plan]} reads left this month, {a.PackReads} from packs.";
-    return Results.Json(new JsonObject { ["plan"] = a.Plan, ["line"] = line });
-});
-
 app.MapGet("/v1/me/billing", (HttpContext c) => Results.Json(Billing(Me(c))));
 
 app.MapGet("/v1/export", (HttpContext c) =>
@@ -233,11 +225,6 @@ app.MapPost("/v1/suggest", async (HttpContext c) =>
     return Results.Json(reply);
 });
 
-app.MapGet("/v1/suggest/{id}", (HttpContext c, string id) =>
-    Me(c).History.Any(h => (string?)h["request_id"] == id)
-        ? Results.Json(new JsonObject { ["state"] = "done", ["position"] = 0 })
-        : Error(404, "not_found"));
-
 app.MapPost("/v1/advice", async (HttpContext c) =>
 {
     var a = Me(c);
@@ -245,28 +232,19 @@ app.MapPost("/v1/advice", async (HttpContext c) =>
     if ((string?)body["match_id"] is { Length: > 0 } matchId && !a.Matches.ContainsKey(matchId)) return Error(404, "not_found");
     var answer = Answers.Advice(body);
     if (answer.ContainsKey("error")) return Error(422, "nothing_readable");
-    if (Spend(a, true) is { } refused) return refused;
+    if (Spend(a, TalkCounts(a)) is { } refused) return refused;
     Remember(a, "advice", new JsonObject { ["question"] = (string?)body["question"], ["picture"] = body["image"] is not null });
     return Results.Json(answer);
-});
-
-app.MapPost("/v1/chat", async (HttpContext c) =>
-{
-    var body = await Body(c);
-    if (Spend(Me(c), true) is { } refused) return refused;
-    return Results.Json(Answers.Chat((string?)body["message"] ?? ""));
 });
 
 app.MapPost("/v1/call/end", async (HttpContext c) =>
 {
     var transcript = ((string?)(await Body(c))["transcript"] ?? "").Trim();
     if (transcript.Length == 0) return Error(422, "nothing_readable");
-    if (Spend(Me(c), true) is { } refused) return refused;
+    if (Spend(Me(c), TalkCounts(Me(c))) is { } refused) return refused;
     Remember(Me(c), "call", new JsonObject { ["lines"] = transcript.Split('\n').Length });
     return Results.Json(Answers.CallAdvice(transcript));
 });
-
-app.MapPost("/v1/pocket/refine", async Task<IResult> (HttpContext c) => Results.Json(Answers.Refine(await Body(c))));
 
 app.MapPost("/v1/used", async (HttpContext c) =>
 {
@@ -274,24 +252,6 @@ app.MapPost("/v1/used", async (HttpContext c) =>
     return Results.Json(new JsonObject { ["ok"] = true });
 });
 
-app.MapPost("/v1/read-failed", async (HttpContext c) =>
-{
-    Remember(Me(c), "read_failed", await Body(c));
-    return Results.Json(new JsonObject { ["ok"] = true });
-});
-
-app.MapPost("/v1/matches/{id}/unlink", async (HttpContext c, string id) =>
-{
-    var a = Me(c);
-    var app = (string?)(await Body(c))["app"] ?? "";
-    lock (store.Gate)
-    {
-        if (!a.Matches.TryGetValue(id, out var m)) return Error(404, "not_found");
-        m.Apps.Remove(app);
-        if (m.Apps.Count == 0) a.Matches.Remove(id);
-    }
-    return Results.Json(new JsonObject { ["ok"] = true });
-});
 
 // ---- plans and paying: every page says nothing is charged, and nothing here makes an account paid
 
@@ -319,12 +279,6 @@ app.MapPost("/v1/billing/stripe/portal", (HttpContext c) =>
     Me(c).BilledBy == "stripe"
         ? Results.Json(new JsonObject { ["url"] = $"{Here(c)}/portal/{Ids.Token(4)}" })
         : Error(404, "no_portal"));
-
-app.MapGet("/v1/billing/packs", (HttpContext c) =>
-{
-    var a = Me(c);
-    return Results.Json(new JsonObject { ["can_buy"] = a.Plan != "free", ["pack_reads_left"] = a.PackReads });
-});
 
 app.MapPost("/v1/billing/web/claim", async (HttpContext c) =>
 {

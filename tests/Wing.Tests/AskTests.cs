@@ -1,4 +1,6 @@
+using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
+using Wing.Api;
 
 namespace Wing.Tests;
 
@@ -30,6 +32,26 @@ public class AskTests
         await Shown.UntilAsync(() => Task.FromResult(Shown.Words(coordinator.Card).Contains("You asked: " + next)), "the follow-up wasn't asked");
         Assert.Contains(Shown.Words(coordinator.Card), w => w.Contains("Did you book the bistro?"));
         Settings.Shared.ReadAloud = false;
+    }
+
+    [AvaloniaFact]
+    public async Task On_pro_with_its_reads_used_a_question_is_still_answered_and_replies_offer_packs()
+    {
+        await Shown.FreshAccountAsync();
+        using var chat = await ChatWindow.OpenAsync("Ines - Chat", "Ines: Coffee on Sunday?");
+        var coordinator = Desk.Wing;
+        var code = (string)(await Server.PostAsync("/test/claim-codes", new JsonObject { ["plan"] = "pro" }))["code"]!;
+        coordinator.HandleLink("wing://claim#code=" + code);
+        await Shown.UntilAsync(() => Task.FromResult(Shown.Words(coordinator.Card).Contains("You're on Wing Pro.")), "Pro never landed");
+        for (var i = 0; i < 151; i++)
+            try { await WingApi.Shared.SuggestAsync(new SuggestRequest { Source = "linux_overlay", ScreenText = "Ines: Coffee on Sunday?" }); }
+            catch (WingException) { break; }
+
+        // Talk with Wing is unlimited on Pro; reads are not.
+        await coordinator.AskAsync("What do I bring?");
+        Assert.Contains("You asked: What do I bring?", Shown.Words(coordinator.Card));
+        await coordinator.RepliesAsync();
+        Assert.NotNull(Shown.Button(coordinator.Card, "30 reads · $5"));
     }
 
     [AvaloniaFact]

@@ -37,8 +37,8 @@ public class RepliesTests
         await coordinator.RepliesAsync();
         var first = (string)(await WingApi.Shared.ExportAsync()).GetProperty("matches")[0].GetProperty("id").GetString()!;
 
-        // The person is unlinked elsewhere; the next ask still carries the old match.
-        await WingApi.Shared.UnlinkAsync(first, chat.Window.App.Key);
+        // A new session's account never met the person; the next ask still carries the old match.
+        await Shown.FreshAccountAsync();
         coordinator.Card.Hide();
         await coordinator.RepliesAsync();
         Assert.Contains("Noor asked: \u201cDid the parcel arrive?\u201d", Shown.Words(coordinator.Card));

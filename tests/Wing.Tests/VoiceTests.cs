@@ -31,7 +31,8 @@ public class VoiceTests
         Model();
         var (code, output) = WingProcess.Run("--transcribe", Sound(2));
         Assert.Equal(0, code);
-        Assert.Equal(Transcriber.Clean(output), output.Trim());
+        // The tiny model hears one of its own words: "w" and a number.
+        Assert.Matches(@"^w\d+", output.Trim());
     }
 
     [AvaloniaFact]
