@@ -239,10 +239,11 @@ app.MapPost("/v1/advice", async (HttpContext c) =>
 
 app.MapPost("/v1/call/end", async (HttpContext c) =>
 {
+    var a = Me(c);
     var transcript = ((string?)(await Body(c))["transcript"] ?? "").Trim();
     if (transcript.Length == 0) return Error(422, "nothing_readable");
-    if (Spend(Me(c), TalkCounts(Me(c))) is { } refused) return refused;
-    Remember(Me(c), "call", new JsonObject { ["lines"] = transcript.Split('\n').Length });
+    if (Spend(a, TalkCounts(a)) is { } refused) return refused;
+    Remember(a, "call", new JsonObject { ["lines"] = transcript.Split('\n').Length });
     return Results.Json(Answers.CallAdvice(transcript));
 });
 
@@ -251,7 +252,6 @@ app.MapPost("/v1/used", async (HttpContext c) =>
     Remember(Me(c), "used", await Body(c));
     return Results.Json(new JsonObject { ["ok"] = true });
 });
-
 
 // ---- plans and paying: every page says nothing is charged, and nothing here makes an account paid
 
