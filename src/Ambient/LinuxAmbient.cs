@@ -37,9 +37,11 @@ public static class LinuxAmbient
         => !settings.WatchApps.TryGetValue(group, out var on) || on;
 
     /// <summary>Whether a read source is watched at all: its watchlist
-    /// switch, then the group switch its app type falls in.</summary>
+    /// switch, then the group switch its app type falls in. An app Wing never reads (terminals,
+    /// editors, password managers) is never watched, whatever the switches say.</summary>
     public static bool Watches(string key, string title, Settings settings, string? url = null)
     {
+        if (Platform.Privacy.IsPrivate(new[] { key })) return false;
         // An explicit false for the key wins over every group switch. True only falls through, so
         // it cannot turn on an app whose group is off.
         if (settings.WatchApps.TryGetValue(key, out var state) && !state) return false;

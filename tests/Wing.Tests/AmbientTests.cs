@@ -79,7 +79,8 @@ public class AmbientTests
         using var terminal = await ChatWindow.StartAsync("shell", "xfce4-terminal", ["--disable-server", "-T", "shell"]);
         var all = new Settings { AmbientAllApps = true };
         Assert.True(LinuxAmbient.Watches(chat.Window, all));
-        // A private window never is.
+        // A private window never is, nor an app Wing never reads.
         Assert.False(LinuxAmbient.Watches(terminal.Window, all));
+        Assert.False(LinuxAmbient.Watches("keepassxc", "Passwords", all));
     }
 }
