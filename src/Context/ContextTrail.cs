@@ -276,9 +276,11 @@ public sealed class ContextTrail
         // With ten messages, only the last eight are kept, and lines between messages are dropped.
         // With fewer than two messages, the first twelve lines after the header are kept.
         var body = messages.Count >= 2 ? messages.TakeLast(8).ToList() : rest.Take(12).ToList();
+        // Over the cap, the oldest of those messages go first, so the newest are what is kept.
+        while (messages.Count >= 2 && body.Count > 1 && string.Join("\n", leading.Concat(body)).Length > GistCharacters) body.RemoveAt(0);
 
         var gist = string.Join("\n", leading.Concat(body));
-        // The cap cuts from the end.
+        // What is still over the cap (the first lines, or one long message) is cut from the end.
         return gist.Length <= GistCharacters ? gist : gist[..GistCharacters];
     }
 

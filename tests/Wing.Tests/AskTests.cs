@@ -104,5 +104,11 @@ public class AskTests
         await coordinator.AskAsync("What should I answer?");
         Assert.DoesNotContain(Shown.Words(coordinator.Card), w => w.StartsWith("Tie it to what you had open before"));
         coordinator.SetTrail(true);
+
+        // A long screen keeps the end of its thread.
+        var said = Enumerable.Range(1, 8).Select(i => $"Ben: message {i} " + new string('x', 150));
+        var gist = Context.ContextTrail.Gist("Chat: Ben\n" + string.Join("\n", said));
+        Assert.StartsWith("Chat: Ben\nBen: message 4 ", gist);
+        Assert.EndsWith("Ben: message 8 " + new string('x', 150), gist);
     }
 }
