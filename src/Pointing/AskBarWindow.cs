@@ -619,6 +619,8 @@ public sealed class AskBarWindow : Window
         _box.Text = "";
         _asked = q;
         _lastSent = (prompt, spoken);
+        // A new question ends the Undo window, so its timer cannot close the bar while Wing looks.
+        _undoTimer.Stop(); _canUndo = false;
         ShowLooking(LookingAt);
         Asked?.Invoke(prompt, spoken);
     }
@@ -1145,7 +1147,8 @@ public sealed class AskBarWindow : Window
             // The −8 sides offset the row's 8 padding, so the badges line up with the text above.
             var list = new StackPanel { Margin = new Thickness(-8, 16, -8, 0) };
             foreach (var s in _steps) list.Children.Add(StepRow(s));
-            list.MouseLeave += (_, _) => Hover(null);
+            // A list a render has already replaced is not left by the pointer.
+            list.MouseLeave += (_, _) => { if (_body.IsAncestorOf(list)) Hover(null); };
             _body.Children.Add(list);
         }
 
@@ -1185,8 +1188,10 @@ public sealed class AskBarWindow : Window
             : _badgeHover == s.Id ? BarStyle.Look.Hover : active ? BarStyle.Look.Active : BarStyle.Look.Idle);
         badge.VerticalAlignment = VerticalAlignment.Top;
         badge.Margin = new Thickness(0, -1, 12, 0);
-        badge.MouseEnter += (_, _) => { _badgeHover = s.Id; Render(); };
-        badge.MouseLeave += (_, _) => { _badgeHover = null; Render(); };
+        // A render replaces the badge under the pointer: the old one's leave and the new one's
+        // enter change nothing, or each would render again without end.
+        badge.MouseEnter += (_, _) => { if (_badgeHover == s.Id) return; _badgeHover = s.Id; Render(); };
+        badge.MouseLeave += (_, _) => { if (!_body.IsAncestorOf(badge)) return; _badgeHover = null; Render(); };
 
         var text = new TextBlock
         {

@@ -128,9 +128,9 @@ public sealed class RingOverlay
                 r.Window.Close(); // same number, new control: recreate
             }
             var w = new PointerWindow(rect, n == 0 ? null : n, label);
-            // Rose when the hand is on this number or when nothing else is up yet. When
-            // recreating, the old entry is still in the dictionary, so the count is not 0.
-            w.SetLook(n == _inHand || _rings.Count == 0 ? PointerWindow.RingLook.InHand
+            // Rose when the hand is on this number or when nothing else is up. When recreating,
+            // the old entry is still in the dictionary, and it is not counted.
+            w.SetLook(n == _inHand || _rings.Count == (r is null ? 0 : 1) ? PointerWindow.RingLook.InHand
                                                         : PointerWindow.RingLook.Waiting);
             // A checked-off step recreated for a new control stays checked off and hidden. A
             // number seen for the first time has r null, so kept is false.
@@ -392,9 +392,10 @@ public sealed class PointerWindow : Window
         if (!SystemParameters.ClientAreaAnimation) return; // 'Animation off': the point just moves
         var a = new CubicEase { EasingMode = EasingMode.EaseOut };
         // FillBehavior.Stop hands Left back to its base value, which Layout already set to the end
-        // point. Nothing jumps, and later Layout writes are not masked.
-        BeginAnimation(LeftProperty, new DoubleAnimation(fromLeft, Left, TimeSpan.FromMilliseconds(300)) { EasingFunction = a, FillBehavior = FillBehavior.Stop });
-        BeginAnimation(TopProperty, new DoubleAnimation(fromTop, Top, TimeSpan.FromMilliseconds(300)) { EasingFunction = a, FillBehavior = FillBehavior.Stop });
+        // point. Nothing jumps, and later Layout writes are not masked. The end point is read as
+        // that base value: during an earlier glide, Left and Top give the animated value.
+        BeginAnimation(LeftProperty, new DoubleAnimation(fromLeft, (double)GetAnimationBaseValue(LeftProperty), TimeSpan.FromMilliseconds(300)) { EasingFunction = a, FillBehavior = FillBehavior.Stop });
+        BeginAnimation(TopProperty, new DoubleAnimation(fromTop, (double)GetAnimationBaseValue(TopProperty), TimeSpan.FromMilliseconds(300)) { EasingFunction = a, FillBehavior = FillBehavior.Stop });
     }
 
     /// <summary>Fade the circle to <paramref name="to"/> over 200ms (1ms with animations
