@@ -27,6 +27,11 @@ public static class Program
             case "--render":
                 return Smoke.Render(args.Length > 1 ? args[1] : "shots");
             case "--transcribe":
+                if (args.Length < 2)
+                {
+                    Console.Error.WriteLine("usage: wing --transcribe FILE");
+                    return 2;
+                }
                 if (!VoiceModel.ProcessorCanRunIt())
                 {
                     Console.Error.WriteLine("this processor lacks AVX2");

@@ -32,6 +32,8 @@ public sealed class Settings
 
     static readonly object Gate = new();
     static Settings? _shared;
+    /// <summary>Set on the defaults that stand in for a file that is there but couldn't be read.</summary>
+    bool _unread;
 
     public static Settings Shared
     {
@@ -114,9 +116,11 @@ public sealed class Settings
         catch (Exception ex)
         {
             Log.Write("settings load: " + ex.Message);
+            // A file that is there but can't be read now is left as it is: the defaults stand in
+            // for it, and no save of theirs is written over it.
+            if (File.Exists(FilePath)) return new Settings { _unread = true };
         }
-        // An unreadable or invalid file is overwritten with defaults, so its old contents are
-        // lost.
+        // A missing file, or one that holds only null, is written with defaults.
         var fresh = new Settings();
         fresh.Save();
         return fresh;
@@ -128,6 +132,7 @@ public sealed class Settings
     {
         try
         {
+            if (_unread) throw new IOException(FilePath + " couldn't be read, so it is left as it is");
             Directory.CreateDirectory(Dir);
             // Writing to a temp file and then moving it means an interrupted write never leaves a
             // truncated settings.json.

@@ -439,7 +439,9 @@ public sealed class Dictation : IDisposable
             ?? recognizers[0];
         var engine = new SpeechRecognitionEngine(recognizer);
         engine.LoadGrammar(new DictationGrammar());
-        engine.SetInputToDefaultAudioDevice();
+        // An engine that can't bind the microphone is released before the error goes on.
+        try { engine.SetInputToDefaultAudioDevice(); }
+        catch { engine.Dispose(); throw; }
         // A hypothesis is shown after the text already confirmed, so the partial never loses
         // earlier sentences. _heard opens with a space, hence the Trim.
         engine.SpeechHypothesized += (_, a) =>
