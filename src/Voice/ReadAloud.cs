@@ -13,11 +13,10 @@ public static class ReadAloud
     public static void Say(string text)
     {
         if (!Available || string.IsNullOrWhiteSpace(text)) return;
-        // Cancels current speech, so new text replaces old.
-        Stop();
-        // "--" keeps text starting with a dash from being read as an option; at most 600
-        // characters are spoken.
-        Run("--", text.Length > 600 ? text[..600] : text);
+        // Cancels current speech in the same call that speaks, so new text replaces old and the
+        // cancel can't land after it. "--" keeps text starting with a dash from being read as an
+        // option; at most 600 characters are spoken.
+        Run("--cancel", "--", text.Length > 600 ? text[..600] : text);
     }
 
     public static void Stop()

@@ -124,12 +124,13 @@ public sealed class Recorder : IDisposable
         if (!process.HasExited) kill(process.Id, 2); // SIGINT returns an interrupted run properly
         try
         {
-            // Waits up to 3 s for the tool to finish the header, then kills it outright.
+            // Waits up to 3 s for the tool to finish the header, then kills it outright, with the
+            // timeout wrapper that runs it.
             await process.WaitForExitAsync(new CancellationTokenSource(3000).Token);
         }
         catch (OperationCanceledException)
         {
-            process.Kill();
+            process.Kill(entireProcessTree: true);
         }
         process.Dispose();
         // 44 bytes is a bare WAV header, so a file no longer than that holds no audio.
@@ -138,7 +139,8 @@ public sealed class Recorder : IDisposable
 
     public void Cancel()
     {
-        try { if (_process is { HasExited: false }) _process.Kill(); }
+        // The whole tree: killed outright, the timeout wrapper can't pass the kill on to the tool.
+        try { if (_process is { HasExited: false }) _process.Kill(entireProcessTree: true); }
         catch { /* already gone */ }
         _process?.Dispose();
         _process = null;

@@ -88,6 +88,20 @@ public class VoiceTests
             Recorder.Arguments("/usr/bin/parecord", speakers: true, "f.wav"));
         Assert.Equal(["--rate", "16000", "--channels", "1", "--format", "s16", "f.wav"],
             Recorder.Arguments("/usr/bin/pw-record", speakers: false, "f.wav"));
+
+        // Starting again, or cancelling, ends the recording tool itself, not only the timeout it runs under.
+        // Running ones only: a killed tool can stay a zombie here, since the first process never reaps it.
+        int Tools() => int.Parse(Platform.Desktop.Run("pgrep", "-c", "-r", "R,S,D", "-x", Path.GetFileName(Recorder.Tool!)) ?? "0");
+        var running = Tools();
+        using var recorder = new Recorder();
+        Assert.True(recorder.Start());
+        Thread.Sleep(500);
+        recorder.Start();
+        Thread.Sleep(500);
+        Assert.Equal(running + 1, Tools());
+        recorder.Cancel();
+        for (var i = 0; i < 20 && Tools() > running; i++) Thread.Sleep(100);
+        Assert.Equal(running, Tools());
     }
 
     [Fact]
