@@ -153,6 +153,8 @@ public sealed class AuthManager
         // of the request or Store runs under that lock.
         await Task.Yield();
         var pair = await RequestPairAsync("/v1/auth/anonymous", "{}", null).ConfigureAwait(false);
+        // A sign-out while this was on its way stands: the new session is not kept.
+        if (ExplicitlySignedOut) throw new AuthException(AuthErrorKind.SignedOut, "You're signed out.");
         Store(pair);
         return pair;
     }
@@ -198,6 +200,11 @@ public sealed class AuthManager
         {
             var body = JsonSerializer.Serialize(new { refresh_token = refreshToken });
             var pair = await RequestPairAsync("/v1/auth/refresh", body, null).ConfigureAwait(false);
+            // A sign-out or a new sign-in while this was on its way stands: the session this
+            // rotation spent is gone, so its successor is not kept.
+            lock (_gate)
+                if (_pair?.RefreshToken != refreshToken)
+                    return _pair ?? throw new AuthException(AuthErrorKind.SignedOut, "You're signed out.");
             Store(pair);
             return pair;
         }

@@ -34,6 +34,12 @@ public class AccountTests
         await coordinator.SignOutAsync();
         await Shows(window, "You're signed out.");
         Assert.NotNull(Shown.Button(window, "Continue with Google"));
+        // A session still on its way when the user signs out is not kept.
+        var starting = AuthManager.Shared.ContinueAnonymouslyAsync();
+        await AuthManager.Shared.SignOutAsync();
+        await Assert.ThrowsAsync<AuthException>(() => starting);
+        Assert.False(AuthManager.Shared.HasSession);
+        Assert.True(AuthManager.ExplicitlySignedOut);
 
         await coordinator.SignInGoogleAsync();
         await Shown.UntilAsync(() => Task.FromResult(File.Exists(Opened) && File.ReadAllText(Opened).StartsWith("https://")),
