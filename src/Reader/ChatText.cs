@@ -125,11 +125,12 @@ public static class ChatText {
     {
         var s = t;
         // Each cut searches what is left, so the result ends at the earliest marker present,
-        // whichever comes first in the list.
+        // whichever comes first in the list. A marker that ends in a letter ends a word there
+        // too: ", Read" is a receipt, ", ready" is not.
         foreach (var marker in new[] { ", Sent to ", ", Received from ", ", Received in ", ", Delivered", ", Read", ", Seen" })
         {
-            int i = s.IndexOf(marker, StringComparison.OrdinalIgnoreCase);
-            if (i >= 0) s = s.Substring(0, i);
+            var m = Regex.Match(s, Regex.Escape(marker) + (char.IsLetter(marker[^1]) ? @"\b" : ""), RegexOptions.IgnoreCase);
+            if (m.Success) s = s.Substring(0, m.Index);
         }
         // Runs after the marker cuts, so a time before a receipt also goes: "hi, 11:53 AM,
         // Delivered" gives "hi".

@@ -57,8 +57,12 @@ public static class Selection
                 var box = focused;
                 for (var i = 0; i < 10 && box is not null; i++)
                 {
+                    // A holder with nothing highlighted sends the search on through the window.
                     if (box.TryGetCurrentPattern(TextPattern.Pattern, out var p))
-                        return In(box, (TextPattern)p);
+                    {
+                        if (In(box, (TextPattern)p) is { } found) return found;
+                        break;
+                    }
                     box = TreeWalker.ControlViewWalker.GetParent(box);
                 }
             }

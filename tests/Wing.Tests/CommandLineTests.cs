@@ -41,12 +41,15 @@ public class CommandLineTests
     [Fact]
     public async Task Read_prints_the_gtk_window_in_front_and_nothing_of_a_terminal()
     {
-        using (await ChatWindow.OpenAsync("Amara - Chat", "Amara: Are we still on for Friday?", "You: Wouldn't miss it."))
+        using (await ChatWindow.OpenAsync("Amara - Chat", "Amara: Are we still on for Friday?", "You: Wouldn't miss it.",
+                   "Amara: Amara said, Fine, ready at eight."))
         {
             var (code, text) = WingProcess.Run("--read", "--text");
             Assert.Equal(0, code);
             Assert.Contains("Amara: Are we still on for Friday?", text);
             Assert.Contains("You: Wouldn't miss it.", text);
+            // A word that starts like a receipt is no receipt.
+            Assert.Contains("Amara: Fine, ready at eight.", text);
         }
         using (await ChatWindow.StartAsync("notes", "xfce4-terminal", ["--disable-server", "-T", "notes", "-x", "sh", "-c", "echo secret-token-42; sleep 60"]))
         {
