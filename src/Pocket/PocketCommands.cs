@@ -41,11 +41,11 @@ public static class PocketCommands
             return (PocketCommandKind.Clear, "");
 
         // These end in \b, not $, so trailing words still count: "paste them all into the email"
-        // is PasteAll.
+        // is PasteAll. Putting it all in the pocket is keeping it, not pasting.
         if (Rx(@"^paste (them |it |these )?all\b")
             || Rx(@"^paste everything( (in|from) (the |my )?pocket)?( please)?$")
             || Rx(@"^paste (the )?(whole )?(the |my )?pocket( please)?$")   // "paste the pocket"
-            || Rx(@"^put (them |it )?all in\b"))
+            || Rx(@"^put (them |it )?all in\b(?! (the |my )?pocket\b)"))
             return (PocketCommandKind.PasteAll, "");
 
         // "paste the next one", "next please": one slip, in order.
@@ -57,7 +57,7 @@ public static class PocketCommands
         // Keep needs an object or "for later". The trailing phrases may repeat, as in "keep this
         // for later please".
         if (Rx(@"^(keep|pocket|save|copy|grab|hold|stash|put away|hold on to|hang on to) (this|that|it|these|those|the (highlight|selection|selected (text|files?|words)|highlighted (text|words))|what(s| is| i) (highlighted|selected|in front( of me)?|on (the |my )?screen|copied))( for later| (in|into|to) (the |my )?pocket| (in|into|to) wings pocket| please)*$")
-            || Rx(@"^(add|put) (this|that|it|these|those|the (highlight|selection|selected (text|files?|words)|highlighted (text|words))|what(s| is| i) (highlighted|selected|in front( of me)?|on (the |my )?screen|copied)) (in|into|to) (the |my )?pocket( please)?$")
+            || Rx(@"^(add|put) (this|that|it|these|those|the (highlight|selection|selected (text|files?|words)|highlighted (text|words))|what(s| is| i) (highlighted|selected|in front( of me)?|on (the |my )?screen|copied))( all)? (in|into|to) (the |my )?pocket( please)?$")
             || Rx(@"^(keep|save) (it |this |that )?for later$"))
             return (PocketCommandKind.Keep, "");
 

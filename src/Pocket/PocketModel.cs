@@ -233,7 +233,7 @@ public sealed class PocketModel : Notifier
         // The removed slip no longer needs its old text. Once no entries remain, CanUndo reads
         // false.
         _undo?.Remove(slip.Id);
-        if (_undo is { Count: 0 }) _undo = null;
+        if (_undo is { Count: 0 }) { _undo = null; Raise(nameof(CanUndo)); }
         Renumber();
     }
 
@@ -241,6 +241,7 @@ public sealed class PocketModel : Notifier
     {
         Slips.Clear();
         _undo = null;
+        Raise(nameof(CanUndo));
         Renumber();
     }
 

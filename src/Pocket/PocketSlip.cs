@@ -46,9 +46,9 @@ public sealed class PocketSlip : Notifier
     /// The slip's position in the pocket; 1 is the one "next" means.
     private int _number;
     /// <summary>
-    /// IsNext follows Number, so it is announced when Number changes.
+    /// IsNext, and Meta that shows it, follow Number, so they are announced when Number changes.
     /// </summary>
-    public int Number { get => _number; set { if (Set(ref _number, value)) Raise(nameof(IsNext)); } }
+    public int Number { get => _number; set { if (Set(ref _number, value)) { Raise(nameof(IsNext)); Raise(nameof(Meta)); } } }
     public bool IsNext => Number == 1;
 
     /// Text with its line breaks collapsed to single spaces, for display.
