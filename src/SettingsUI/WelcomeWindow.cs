@@ -111,7 +111,7 @@ public sealed class WelcomeWindow
         panel.Children.Add(Framed.Text("Try it now", "Ink", 13, FontWeights.SemiBold, new Thickness(0, 0, 0, 6)));
         panel.Children.Add(Framed.Text("1.  Open a chat: WhatsApp, Telegram, Messenger, or a dating site in your browser.", "InkSoft"));
         panel.Children.Add(Framed.Text("2.  Click into the conversation so the messages are on screen.", "InkSoft"));
-        panel.Children.Add(Framed.Text("3.  Tap Ctrl twice. Pick a reply with 1 to 5, or press Tab to put Wing's pick in the box.", "InkSoft"));
+        panel.Children.Add(Framed.Text($"3.  Tap Ctrl twice, or press {readKey}. Pick a reply with 1 to 5, or press Tab to put Wing's pick in the box.", "InkSoft"));
         panel.Children.Add(Framed.Text("Tap Ctrl twice anywhere to ask about your screen: what's wrong, where to fix it. Hold the second tap and just say it.", "InkMuted", 12, null, new Thickness(0, 2, 0, 8)));
         panel.Children.Add(Framed.Text("Wing lives in the orb on your screen and in the tray by the clock (open the ^ arrow if you don't see it).", "InkMuted", 12, null, new Thickness(0, 6, 0, 10)));
 

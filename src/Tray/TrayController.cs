@@ -181,7 +181,8 @@ public sealed class TrayController : IDisposable
             StreamResourceInfo? info = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Assets/orb-256.png"));
             if (info is not null)
             {
-                using Drawing.Bitmap full = new(info.Stream);
+                using var stream = info.Stream;
+                using Drawing.Bitmap full = new(stream);
                 using Drawing.Bitmap small = new(full, new Drawing.Size(32, 32));
                 // GetHicon makes a new GDI icon handle that FromHandle does not take ownership of.
                 // The clone owns its own copy, so the raw handle can be destroyed at once.
@@ -203,6 +204,8 @@ public sealed class TrayController : IDisposable
     {
         // Hiding first takes the icon out of the tray before the NotifyIcon is released.
         _icon.Visible = false;
+        // The NotifyIcon leaves its menu alone; the menu takes its items with it.
+        _icon.ContextMenuStrip?.Dispose();
         _icon.Dispose();
         // Null when the fallback system icon was used.
         _orbIcon?.Dispose();
