@@ -199,11 +199,11 @@ public static class Desktop
             { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             foreach (var a in args) psi.ArgumentList.Add(a);
             using var p = System.Diagnostics.Process.Start(psi)!;
-            // stdout is drained before waiting, so a child that fills the pipe is not left blocked
-            // on it.
-            var output = p.StandardOutput.ReadToEnd();
+            // stdout is drained while waiting, so a child that fills the pipe is not left blocked
+            // on it, and one that never closes it still meets the five seconds.
+            var output = p.StandardOutput.ReadToEndAsync();
             if (!p.WaitForExit(5000)) { p.Kill(); return null; }
-            return p.ExitCode == 0 ? output.Trim() : null;
+            return p.ExitCode == 0 ? output.Result.Trim() : null;
         }
         catch { return null; }
     }

@@ -38,6 +38,13 @@ public class DesktopTests
         coordinator.SetAmbient(false);
         Assert.Contains("\"ambient_on\": false", Saved);
         coordinator.SetAmbient(true);
+
+        // A settings file that can't be read is not written over with defaults.
+        var kept = Saved;
+        File.WriteAllText(Settings.FilePath, kept[..^3]);
+        Settings.Load().Save();
+        Assert.Equal(kept[..^3], Saved);
+        File.WriteAllText(Settings.FilePath, kept);
     }
 
     [Fact]
@@ -59,6 +66,11 @@ public class DesktopTests
             list + ".custom-keybinding:/org/gnome/settings-daemon/plugins/media-keys/custom-keybindings/wing-copy/", "binding"));
         // Elsewhere nothing is written.
         Assert.False(Desktop.RegisterShortcut());
+
+        // A command that never answers gives up after five seconds.
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        Assert.Null(Desktop.Run("sleep", "30"));
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15));
     }
 
     [Fact]
