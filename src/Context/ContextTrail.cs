@@ -120,9 +120,10 @@ public sealed class ContextTrail
             // anything under ten minutes, plus related or asked-about entries up to thirty.
             if (age >= FreshWindow && !related && !pinned) continue;
 
-            // Related or asked-about entries go whole; the rest are trimmed.
+            // Related or asked-about entries go whole; the rest are trimmed to their end, the
+            // newest of what they said.
             var gist = related || pinned || entry.Text.Length <= UnrelatedCharacters
-                ? entry.Text : entry.Text[..UnrelatedCharacters];
+                ? entry.Text : entry.Text[^UnrelatedCharacters..];
 
             result.Add(new RecentScreen
             {

@@ -110,5 +110,8 @@ public class AskTests
         var gist = Context.ContextTrail.Gist("Chat: Ben\n" + string.Join("\n", said));
         Assert.StartsWith("Chat: Ben\nBen: message 4 ", gist);
         Assert.EndsWith("Ben: message 8 " + new string('x', 150), gist);
+        var trail = new Context.ContextTrail();
+        trail.Note("telegram-desktop", "Telegram", "Chat: Ben\n" + string.Join("\n", said), "Ben - Chat", "");
+        Assert.EndsWith("Ben: message 8 " + new string('x', 150), trail.Recent("another")[0].Text);
     }
 }
