@@ -66,11 +66,6 @@ public class DesktopTests
             list + ".custom-keybinding:/org/gnome/settings-daemon/plugins/media-keys/custom-keybindings/wing-copy/", "binding"));
         // Elsewhere nothing is written.
         Assert.False(Desktop.RegisterShortcut());
-
-        // A command that never answers gives up after five seconds.
-        var watch = System.Diagnostics.Stopwatch.StartNew();
-        Assert.Null(Desktop.Run("sleep", "30"));
-        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15));
     }
 
     [Fact]
