@@ -106,12 +106,13 @@ public class AskTests
         coordinator.SetTrail(true);
 
         // A long screen keeps the end of its thread.
-        var said = Enumerable.Range(1, 8).Select(i => $"Ben: message {i} " + new string('x', 150));
-        var gist = Context.ContextTrail.Gist("Chat: Ben\n" + string.Join("\n", said));
+        var said = Enumerable.Range(1, 8).Select(i => $"Ben: message {i} " + new string('x', 150)).ToList();
+        var screen = "Chat: Ben\n" + string.Join("\n", said);
+        var gist = Context.ContextTrail.Gist(screen);
         Assert.StartsWith("Chat: Ben\nBen: message 4 ", gist);
-        Assert.EndsWith("Ben: message 8 " + new string('x', 150), gist);
+        Assert.EndsWith(said[^1], gist);
         var trail = new Context.ContextTrail();
-        trail.Note("telegram-desktop", "Telegram", "Chat: Ben\n" + string.Join("\n", said), "Ben - Chat", "");
-        Assert.EndsWith("Ben: message 8 " + new string('x', 150), trail.Recent("another")[0].Text);
+        trail.Note("telegram-desktop", "Telegram", screen, "Ben - Chat", "");
+        Assert.EndsWith(said[^1], trail.Recent("another")[0].Text);
     }
 }
