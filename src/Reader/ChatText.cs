@@ -201,18 +201,18 @@ public static class ChatText {
         // The middle of the items' horizontal span separates the two sides.
         double center = (items.Min(i => i.Frame.Left) + items.Max(i => i.Frame.Right)) / 2;
         string them = ConversationName(items, windowTitle) ?? "Them";
-        var outitems = new List<TextItem>(items.Count);
+        var labelled = new List<TextItem>(items.Count);
         foreach (var it in items)
         {
             // Left as they are: items at or below the compose box, chrome, items 30 px wide or
             // narrower, and text already labelled with a short speaker before ": ".
-            if (it.MidY >= c.Top || IsChrome(it.Text) || it.Frame.Width <= 30 || (it.Text.Contains(": ") && it.Text.Split(": ")[0].Length <= 24)) { outitems.Add(it); continue; }
+            if (it.MidY >= c.Top || IsChrome(it.Text) || it.Frame.Width <= 30 || (it.Text.Contains(": ") && it.Text.Split(": ")[0].Length <= 24)) { labelled.Add(it); continue; }
             // With centre 500, a bubble from 490 to 560 is yours and one from 100 to 520 is
             // theirs.
             bool mine = it.Frame.Left > center - 20 && it.Frame.Right > center + 40;       // intentional overlap at center
-            outitems.Add(new TextItem { Text = (mine ? "You: " : $"{them}: ") + it.Text, Frame = it.Frame });
+            labelled.Add(new TextItem { Text = (mine ? "You: " : $"{them}: ") + it.Text, Frame = it.Frame });
         }
-        return outitems;
+        return labelled;
     }
 
     /// <summary>
@@ -225,19 +225,19 @@ public static class ChatText {
         var header = items.Where(i => i.Frame.Height < 40 && i.Text.Length <= 40 && !IsChrome(i.Text)).OrderBy(i => i.Frame.Top).ToList();
         if (header.Count > 0)   // conversation header at the top of the pane
         {
-            var withMessenger = header[0].Text;
+            var top = header[0].Text;
             // At most four words; " has " and " - " suffixes are cut, so "Ann has joined" gives
             // "Ann".
-            if (withMessenger.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length <= 4)
-                return withMessenger.Split(" has ")[0].Split(" - ")[0].Trim();
+            if (top.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length <= 4)
+                return top.Split(" has ")[0].Split(" - ")[0].Trim();
         }
         if (!string.IsNullOrWhiteSpace(windowTitle))
         {
             var t = windowTitle.Trim();
-            var model = t.ToLowerInvariant();
+            var lower = t.ToLowerInvariant();
             string[] apps = { "whatsapp", "telegram", "signal", "slack", "discord", "messenger", "microsoft teams", "teams" };
             // Only an exact app name is rejected; "Ann - WhatsApp" gives "Ann".
-            if (!apps.Contains(model)) return t.Split(" - ")[0].Trim();  // a bare app name is not a conversation
+            if (!apps.Contains(lower)) return t.Split(" - ")[0].Trim();  // a bare app name is not a conversation
         }
         return null;
     }
@@ -245,9 +245,9 @@ public static class ChatText {
     /// <summary>Group items into rows by vertical position, join each row left to right and drop repeated rows.</summary>
     public static string Assemble(List<TextItem> items)
     {
-        var o = items.OrderBy(i => i.MidY).ToList();
+        var ordered = items.OrderBy(i => i.MidY).ToList();
         var rows = new List<List<TextItem>>();
-        foreach (var item in o)
+        foreach (var item in ordered)
         {
             if (rows.Count > 0)
             {
@@ -342,7 +342,7 @@ public static class ChatText {
                 && !who.Any(char.IsDigit))            // a time is not a name
                 return (who, body);
             if (who.ToLowerInvariant() == "them" && body.Length > 0)
-                return ((string)null, body);
+                return (null, body);
         }
         // Unlabelled or unrecognised lines come back whole, trimmed, with no speaker.
         return (null, l);
