@@ -273,7 +273,7 @@ public sealed class CardWindow : Window
                 // Under the bar that opened it — as long as it is on this screen.
                 var under = anchor is { } a && screen.Bounds.Contains(a)
                     ? a
-                    : new PixelPoint((int)(area.X + (area.Width - (int)(Width * scale)) / 2), (int)(area.Y + area.Height * 0.07));
+                    : new PixelPoint(area.X + (area.Width - (int)(Width * scale)) / 2, (int)(area.Y + area.Height * 0.07));
                 Position = under;
             }
         }
@@ -657,15 +657,11 @@ public sealed class CardWindow : Window
 
     public void ShowPieces(IReadOnlyList<string> pieces, Action<IReadOnlyList<string>> copy)
     {
-        var boxes = pieces.Select(p =>
+        var boxes = pieces.Select(p => new CheckBox
         {
-            var b = new CheckBox
-            {
-                Content = new TextBlock { Text = p, TextWrapping = TextWrapping.Wrap, MaxLines = 3, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, FontSize = 13.5, Foreground = Look.Brush(Look.Ink) },
-                MinHeight = 28,
-                HorizontalAlignment = HorizontalAlignment.Stretch,
-            };
-            return b;
+            Content = new TextBlock { Text = p, TextWrapping = TextWrapping.Wrap, MaxLines = 3, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, FontSize = 13.5, Foreground = Look.Brush(Look.Ink) },
+            MinHeight = 28,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
         }).ToList();
 
         var copyBtn = Look.Button("Copy", primary: true, () =>

@@ -52,14 +52,14 @@ public sealed class Scrap : Decorator
     public static Color[] Papers(System.Collections.Generic.IReadOnlyList<string> tones, int pick)
     {
         var used = new System.Collections.Generic.HashSet<int>();
-        var out_ = new Color[tones.Count];
+        var papers = new Color[tones.Count];
         for (int i = 0; i < tones.Count; i++)
         {
             // The picked card takes no palette slot, so the tone after it can still get its own
             // paper.
             if (i == pick)
             {
-                out_[i] = Look.Pick;
+                papers[i] = Look.Pick;
                 continue;
             }
             int slot = Slot(tones[i]);
@@ -71,9 +71,9 @@ public sealed class Scrap : Decorator
                     .FirstOrDefault(Enumerable.Range(0, Palette.Length), x => !used.Contains(x), slot);
             }
             used.Add(slot);
-            out_[i] = Palette[slot];
+            papers[i] = Palette[slot];
         }
-        return out_;
+        return papers;
     }
 
     /// <summary>Which drawing a tone gets. The tones the spec names get their own;
