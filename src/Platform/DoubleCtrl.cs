@@ -115,11 +115,10 @@ public static class DoubleCtrl
         // GVariant prints the state as a double, e.g. "'state': <1.0>"; only the digits before the
         // point are compared.
         var m = Regex.Match(info, @"'state': <(\d+)");
-        var state = !m.Success ? CtrlState.NextLogin : m.Groups[1].Value switch
+        return !m.Success ? CtrlState.NextLogin : m.Groups[1].Value switch
         {
             "3" or "4" or "99" => CtrlState.Unavailable,
             _ => CtrlState.Active,
         };
-        return state;
     }
 }
