@@ -24,7 +24,7 @@ public sealed class Transcriber : IDisposable
         {
             return await Task.Run(async () =>
             {
-                _factory ??= WhisperFactory.FromPath(VoiceModel.File_);
+                _factory ??= WhisperFactory.FromPath(VoiceModel.FilePath);
                 await using var processor = _factory.CreateBuilder()
                     .WithLanguage("auto")
                     .WithThreads(Math.Clamp(Environment.ProcessorCount - 1, 1, 8))

@@ -23,7 +23,7 @@ public static class VoiceModel
         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
         ".local", "share", "Wing", "models");
 
-    public static string File_ => Path.Combine(Folder, "ggml-base-q5_1.bin");
+    public static string FilePath => Path.Combine(Folder, "ggml-base-q5_1.bin");
 
     /// On x64 the speech libraries need AVX, AVX2, FMA and F16C; without them
     /// the whole process goes away. Only checkable where /proc/cpuinfo exists.
@@ -50,14 +50,14 @@ public static class VoiceModel
     /// <summary>
     /// Checks size only; the hash is checked once, during download.
     /// </summary>
-    public static bool Ready => File.Exists(File_) && new FileInfo(File_).Length == Size;
+    public static bool Ready => File.Exists(FilePath) && new FileInfo(FilePath).Length == Size;
 
     public static async Task DownloadAsync(Uri url, IProgress<double> progress, CancellationToken ct)
     {
         Directory.CreateDirectory(Folder);
         // The download lands in a .part file and replaces the model only after the hash matches,
         // so the model path never holds a partial file.
-        var part = File_ + ".part";
+        var part = FilePath + ".part";
         // No overall timeout for a large download; only ct stops it.
         using var http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("Wing-linux/" + Api.WingApi.Version);
@@ -86,6 +86,6 @@ public static class VoiceModel
             File.Delete(part);
             throw new InvalidDataException("The voice download was damaged.");
         }
-        File.Move(part, File_, overwrite: true);
+        File.Move(part, FilePath, overwrite: true);
     }
 }

@@ -19,7 +19,7 @@ public class VoiceTests
     {
         if (VoiceModel.Ready) return;
         Directory.CreateDirectory(VoiceModel.Folder);
-        TinyWhisper.Write(VoiceModel.File_, VoiceModel.Size);
+        TinyWhisper.Write(VoiceModel.FilePath, VoiceModel.Size);
     }
 
     /// <summary>Plays a sound on the speakers, which the null sink's monitor hears.</summary>
@@ -119,13 +119,13 @@ public class VoiceTests
             await context.Response.OutputStream.WriteAsync(bytes);
             context.Response.Close();
         });
-        var kept = File.Exists(VoiceModel.File_) ? File.ReadAllBytes(VoiceModel.File_) : null;
+        var kept = File.Exists(VoiceModel.FilePath) ? File.ReadAllBytes(VoiceModel.FilePath) : null;
         var progress = new List<double>();
 
         var error = await Assert.ThrowsAsync<InvalidDataException>(() =>
             VoiceModel.DownloadAsync(new Uri($"http://127.0.0.1:{port}/model.bin"), new Progress<double>(progress.Add), CancellationToken.None));
         Assert.Equal("The voice download was damaged.", error.Message);
-        Assert.False(File.Exists(VoiceModel.File_ + ".part"));
-        Assert.Equal(kept?.Length, File.Exists(VoiceModel.File_) ? new FileInfo(VoiceModel.File_).Length : (long?)null);
+        Assert.False(File.Exists(VoiceModel.FilePath + ".part"));
+        Assert.Equal(kept?.Length, File.Exists(VoiceModel.FilePath) ? new FileInfo(VoiceModel.FilePath).Length : (long?)null);
     }
 }
