@@ -101,15 +101,15 @@ public sealed class AskBarWindow : Window
     private readonly DispatcherTimer _copiedTimer = new() { Interval = TimeSpan.FromMilliseconds(1500) };
     private int? _pendingHover;
 
-    // Pulled by its own edges (2.8e). There is no chrome: the grabber fades in with the
+    // Pulled by its own edges. There is no chrome: the grabber fades in with the
     // pointer and is the whole handle.
-    private readonly Border _grabber;                           // the bar's own handle (2.8e)
+    private readonly Border _grabber;                           // the bar's own handle
     private readonly Path _cornerGrip;
     private BarGrip _grip;
     private Point _pressAt;
     private Rect _pressFrame;
 
-    // The window is this much wider than the bar (2.8c): the floating rails move from the
+    // The window is this much wider than the bar: the floating rails move from the
     // bar's sides into this margin, so the bar's edges are pulled by their own edges.
     private const double Shadow = 20;
 
@@ -128,8 +128,8 @@ public sealed class AskBarWindow : Window
         ShowInTaskbar = false;
         ResizeMode = ResizeMode.NoResize;
         SizeToContent = SizeToContent.Height;
-        // Kept width when there is one (2.8e); else the default, held on THIS display's
-        // work area so a 4K monitor does not squeeze it under 600 (Pass 2.8a).
+        // Kept width when there is one; else the default, held on THIS display's
+        // work area so a 4K monitor does not squeeze it under 600.
         Width = BarHand.Width(Settings.Shared.BarWidth is var kept && !double.IsNaN(kept) ? kept : 600, WorkArea()) + Shadow;
         WindowStartupLocation = WindowStartupLocation.Manual;
         FontFamily = BarStyle.Sans;
@@ -235,7 +235,7 @@ public sealed class AskBarWindow : Window
         panel.Children.Add(_hairline);
         panel.Children.Add(_scroll);
 
-        // The grabber is the bar's own handle (2.8e): a small pill at the TOP CENTRE of the
+        // The grabber is the bar's own handle: a small pill at the TOP CENTRE of the
         // pane, inside the capsule, and only while the pointer is near. Dragging it moves
         // the bar; double-clicking puts it back.
         _grabber = new Border
@@ -266,9 +266,9 @@ public sealed class AskBarWindow : Window
             Background = BarStyle.Brush(BarStyle.Surface), BorderBrush = BarStyle.Edge(),
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(30),
             // The bar floats inside a slightly larger window, so the shadow has room to fall
-            // (2.8d) and the bar's edges are the things that are pulled (2.8c).
+            // and the bar's edges are the things that are pulled.
             Margin = new Thickness(Shadow / 2), Child = stage, ClipToBounds = true,
-            // One shadow (2.8d).
+            // One shadow.
             Effect = new DropShadowEffect
             {
                 BlurRadius = 24, ShadowDepth = 6, Opacity = 0.45, Color = Colors.Black,
@@ -383,7 +383,7 @@ public sealed class AskBarWindow : Window
         if (changed) Render();
     }
 
-    /// <summary>A gate said no; the sentence to say instead, and the Juice panel as its artwork (2.7.0a).</summary>
+    /// <summary>A gate said no; the sentence to say instead, and the Juice panel as its artwork.</summary>
     public void ShowJuice(Juice juice)
     {
         _juice = juice;
@@ -395,7 +395,7 @@ public sealed class AskBarWindow : Window
         Render();
     }
 
-    /// <summary>Asking for a pack marks the choice as pending and hands over to the pack panel (2.7.1a).</summary>
+    /// <summary>Asking for a pack marks the choice as pending and hands over to the pack panel.</summary>
     private void PickTopUp(TopUp choice)
     {
         // Acts only while a Juice panel shows with nothing pending, so a second pick while one is
@@ -406,7 +406,7 @@ public sealed class AskBarWindow : Window
         TopUpRequested?.Invoke(choice);
     }
 
-    /// <summary>What the pack panel did with the chance. A refusal hands the panel back (2.7.2c);
+    /// <summary>What the pack panel did with the chance. A refusal hands the panel back;
     /// an opened panel fades this bar out.</summary>
     public void TopUpOpened(bool opened)
     {
@@ -421,7 +421,7 @@ public sealed class AskBarWindow : Window
             { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
         fade.Completed += (_, _) =>
         {
-            if (!_suspended) return;                  // the paid result arrived during the fade (2.7.2d)
+            if (!_suspended) return;                  // the paid result arrived during the fade
             Hide();
             // The held fade is removed so Opacity 1 is in force the next time the bar is shown.
             BeginAnimation(OpacityProperty, null);
@@ -430,7 +430,7 @@ public sealed class AskBarWindow : Window
         BeginAnimation(OpacityProperty, fade);
     }
 
-    /// <summary>The pack has cleared, so this bar returns where it left and asks again (2.7.2d).
+    /// <summary>The pack has cleared, so this bar returns where it left and asks again.
     /// The question is sent again only once ready says so, so a receipt that had not appeared
     /// yet does not produce the old sentence.</summary>
     public void ToppedUp(string line, Func<bool>? ready = null)
@@ -481,7 +481,7 @@ public sealed class AskBarWindow : Window
     /// <summary>A gate said no; one sentence, and the button that can fix it.</summary>
     public void ShowError(string title, string line, string? action, Action? perform)
     {
-        _juice = null;                     // the two receipts are exclusive (2.7.0a)
+        _juice = null;                     // the two receipts are exclusive
         _errorTitle = title;
         _errorLine = line;
         _errorAction = action;
@@ -491,10 +491,10 @@ public sealed class AskBarWindow : Window
     }
 
     /// <summary>The layer behind the bar failed; one sentence, and a button that sends the
-    /// last question again (2.7.5b).</summary>
+    /// last question again.</summary>
     public void ShowRetry(string title, string line)
     {
-        if (_box.Text.Length == 0) _box.Text = _asked;   // what Wing was asked stays in the box (2.8a)
+        if (_box.Text.Length == 0) _box.Text = _asked;   // what Wing was asked stays in the box
         ShowError(title, line, "Try again", () =>
         {
             // A retry sends the last full prompt, not the box text. The box is emptied because
@@ -610,8 +610,8 @@ public sealed class AskBarWindow : Window
         if (_phase == Phase.Looking) { Nudge(); return; }
         var q = _box.Text.Trim();
         if (q.Length < 2) return;                    // does not submit an empty bar (guide line 95)
-        // A typed follow-up carries the screen Wing read last time (2.7.5c), in the same
-        // "Earlier I asked … You said …" form a spoken conversation uses (2.7.3a): the
+        // A typed follow-up carries the screen Wing read last time, in the same
+        // "Earlier I asked … You said …" form a spoken conversation uses: the
         // answer is sitting underneath as text, not forgotten.
         var prompt = q;
         if (_answerText.Length > 0)
@@ -682,7 +682,7 @@ public sealed class AskBarWindow : Window
         else if (e.Key == Key.Space && _active is { } a) { e.Handled = true; ToggleDone(a); }
     }
 
-    // ---- Placement: the work area under the point, width held.   Pass 2.8a.
+    // ---- Placement: the work area under the point, width held.
 
     private void PlaceAtTop()
     {
@@ -693,10 +693,10 @@ public sealed class AskBarWindow : Window
         Top = frame.Top;
     }
 
-    // ---- Its own edges (2.8c–2.8e): the bar's visible capsule is pulled directly, because
+    // ---- Its own edges: the bar's visible capsule is pulled directly, because
     // ---- the floating rails live in the shadow margin, outside the bar itself.
 
-    /// <summary>The pointer in pixels this screen's own (2.8d): the grip answers the pointer
+    /// <summary>The pointer in pixels this screen's own: the grip answers the pointer
     /// that is near it, not the app beside it.</summary>
     private Point ScreenDip(System.Windows.Input.MouseEventArgs e)
     {
@@ -709,7 +709,7 @@ public sealed class AskBarWindow : Window
 
     /// <summary>Which grip, if the pointer is on one. Only where they double as controls:
     /// among the answer's own text, or while the mic is live, the whole edge falls to the
-    /// control rather than to the bar (2.8e). A scroll bar is plainly owned by the list it
+    /// control rather than to the bar. A scroll bar is plainly owned by the list it
     /// belongs to, so the handle never competes with it.</summary>
     private BarGrip GripUnder(System.Windows.Input.MouseEventArgs e)
     {
@@ -731,7 +731,7 @@ public sealed class AskBarWindow : Window
         if (grip == BarGrip.None) return;
         // A double-click on either grip puts the bar back and does not start a drag.
         if (e.ClickCount == 2 && (BarHand.Resizes(grip) || grip == BarGrip.Handle))
-        { e.Handled = true; PutBack(grip); return; }  // both grips put it back (2.8e)
+        { e.Handled = true; PutBack(grip); return; }  // both grips put it back
         _grip = grip;
         _pressAt = ScreenDip(e);
         // The frame at the press is kept, and every move measures from the press, not from the
@@ -761,7 +761,7 @@ public sealed class AskBarWindow : Window
         else if (by.Length >= 4)
         {
             // The handle, taken past the pull distance, moves the bar. The pill holds in
-            // place until the pointer is that far (2.8e).
+            // place until the pointer is that far.
             _grip = BarGrip.None;
             // The grip is cleared and capture let go before DragMove, which takes the pointer
             // itself and returns on release. HandUp then finds nothing to end.
@@ -790,14 +790,14 @@ public sealed class AskBarWindow : Window
         if (IsMouseCaptured) ReleaseMouseCapture();
         // Only a resize is saved. A handle press that never moved saves nothing.
         if (!BarHand.Resizes(grip)) return;
-        // Wing finished before the pull did, so the button's words were held back (2.8b).
+        // Wing finished before the pull did, so the button's words were held back.
         if (_phase == Phase.Looking) Render();
         Keep();
     }
 
     /// <summary>One live step: the edge being pulled takes the pointer, and the opposite
     /// edge stays where it was. Nothing else on screen moves, and nothing is re-parsed —
-    /// this changes only the window's own layout (2.8c).</summary>
+    /// this changes only the window's own layout.</summary>
     internal void Pull(BarGrip grip, Rect start, Vector by)
     {
         var work = WorkArea();
@@ -815,13 +815,13 @@ public sealed class AskBarWindow : Window
         if (BarHand.ChangesHeight(grip) && Expanded)
         {
             // Downward on a top-anchored bar; beyond the content it simply stops, because
-            // the pane has nothing more to show (2.8c).
+            // the pane has nothing more to show.
             MaxHeight = Math.Min(work.Height * 0.72, Math.Max(start.Height + by.Y, 200));
         }
     }
 
     /// <summary>Let go: keep it on this display, in the points it is on, and put the size
-    /// away with it (2.8d).</summary>
+    /// away with it.</summary>
     internal void Dropped()
     {
         var work = WorkArea();
@@ -841,7 +841,7 @@ public sealed class AskBarWindow : Window
         settings.Save();
     }
 
-    /// <summary>Putting it back (2.8e): the handle forgets the kept place and width and puts
+    /// <summary>Putting it back: the handle forgets the kept place and width and puts
     /// the whole frame back where a fresh bar opens; a width grip puts the width back to the
     /// starting width around the same centre and keeps that.</summary>
     internal void PutBack(BarGrip grip)
@@ -871,7 +871,7 @@ public sealed class AskBarWindow : Window
             Left = BarHand.Kept(centre - Width / 2, Top, Width, ActualHeight, work).Left;
             Keep();
         }
-        if (_phase == Phase.Looking) Render();       // the millisecond read again (2.8b)
+        if (_phase == Phase.Looking) Render();       // the millisecond read again
     }
 
     /// <summary>The cursor names what pressing here would do.</summary>
@@ -883,7 +883,7 @@ public sealed class AskBarWindow : Window
             BarGrip.Bottom => System.Windows.Input.Cursors.SizeNS,
             BarGrip.BottomRight => System.Windows.Input.Cursors.SizeNWSE,
             BarGrip.BottomLeft => System.Windows.Input.Cursors.SizeNESW,
-            // Wherever the bar's own grabber is, it moves the bar (2.8e).
+            // Wherever the bar's own grabber is, it moves the bar.
             BarGrip.Handle => System.Windows.Input.Cursors.SizeAll,
             _ => null,
         };
@@ -892,13 +892,13 @@ public sealed class AskBarWindow : Window
         if (ForceCursor != (cursor is not null)) ForceCursor = cursor is not null;
     }
 
-    /// <summary>The grabber is the bar's own UI (2.8f, 2.9b): it answers the pointer on the
+    /// <summary>The grabber is the bar's own UI: it answers the pointer on the
     /// grip with no delay. The corner mark belongs to the answer and shows once there is one
-    /// to resize (2.8b).</summary>
+    /// to resize.</summary>
     private void ShowHand(bool on)
     {
         _grabber.Opacity = on ? 0.45 : 0;
-        _cornerGrip.Opacity = on && Expanded ? 0.6 : 0;   // matches the grabber (2.8f), while the answer can still be pulled
+        _cornerGrip.Opacity = on && Expanded ? 0.6 : 0;   // matches the grabber, while the answer can still be pulled
     }
 
     /// <summary>
@@ -1005,9 +1005,9 @@ public sealed class AskBarWindow : Window
         AutomationProperties.SetName(_mic, _listening ? "Stop listening and ask" : "Say your question");
     }
 
-    /// <summary>Thinking is visible (Pass 2.7.5a): a brighter point travels the rule again and
+    /// <summary>Thinking is visible: a brighter point travels the rule again and
     /// again, so something in front of the user is working. Tied to the bar's own life: nothing
-    /// while the rule is hidden, and none under Reduce motion (Pass 2.7.5a).</summary>
+    /// while the rule is hidden, and none under Reduce motion.</summary>
     private void SlideHairline()
     {
         // Only a gradient with an unfrozen TranslateTransform can be animated. The plain line
@@ -1037,7 +1037,7 @@ public sealed class AskBarWindow : Window
             // visibility changes.
             SlideHairline();
             // The brightness fades at the ends, so it begins and ends inside the pane rather
-            // than meeting its corners (Pass 2.7.2n).
+            // than meeting its corners.
             _hairline.OpacityMask = thinking ? BarStyle.Ends() : null;
         }
 
@@ -1070,19 +1070,19 @@ public sealed class AskBarWindow : Window
     {
         Text = text, FontSize = size, Foreground = BarStyle.Brush(color), TextWrapping = TextWrapping.Wrap,
         // A fixed line height, so dropping steps or done rings between the three faces
-        // cannot move the words (Pass 2.7.2f).
+        // cannot move the words.
         LineHeight = size + 7,
     };
 
     private void RenderLooking()
     {
-        // The asked line shows after a follow-up is sent (Pass 2.7.3a, line 203).
+        // The asked line shows after a follow-up is sent.
         if (_asked.Length > 0) _body.Children.Add(AskedLine());
         var status = VoiceText(_status, 19, BarStyle.Ink2, true);
         status.Margin = new Thickness(0, _asked.Length > 0 ? 8 : 0, 0, 0);
         AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
         _body.Children.Add(status);
-        // A grey pane is where "Could not reach Wing" read as the answer (Pass 2.7.2j):
+        // A grey pane is where "Could not reach Wing" read as the answer:
         // the placeholder bars shimmer, so motion is what says working.
         _body.Children.Add(Shimmer(0.82, Shadow, new Thickness(0, 16, 0, 8)));
         foreach (var width in new[] { 0.78, 0.64, 0.7 })
@@ -1121,7 +1121,7 @@ public sealed class AskBarWindow : Window
         // When every step is done, "Done." replaces the whole answer.
         if (_steps.Count > 0 && _steps.All(s => s.Done))
         {
-            // Everything done is one affirmation, not a row of done steps (Pass 2.7.2m, line 195, guide line 1525).
+            // Everything done is one affirmation, not a row of done steps.
             var done = VoiceText("Done.", 24, BarStyle.Ink, false);
             done.Margin = new Thickness(0, 8, 0, 0);
             AutomationProperties.SetLiveSetting(done, AutomationLiveSetting.Polite);
@@ -1175,7 +1175,7 @@ public sealed class AskBarWindow : Window
             _body.Children.Add(follows);
             return 18;
         }
-        // A double margin under the last step read as a gap (Pass 2.7.2b).
+        // A double margin under the last step read as a gap.
         return _steps.Count > 0 && _say is null && _fixTitle is null ? 12 : 24;
     }
 
@@ -1221,15 +1221,15 @@ public sealed class AskBarWindow : Window
             // the step.
             if (IsActive && s.Id < 9)
             {
-                // The shortcut on the same surface as Mark done, so it reads as one affordance (Pass 2.7.2h e).
+                // The shortcut on the same surface as Mark done, so it reads as one affordance.
                 hint.Inlines.Add(new Run($"  Ctrl+{s.Id + 1}") { FontSize = 11, Foreground = BarStyle.Brush(BarStyle.Mute) });
             }
             System.Windows.Controls.Grid.SetColumn(hint, 2);
             grid.Children.Add(hint);
         }
 
-        // Each step is its own button-shaped control with its own background (Pass 2.7.2g),
-        // and a real 4 point rhythm between rows (Pass 2.7.2b).
+        // Each step is its own button-shaped control with its own background,
+        // and a real 4 point rhythm between rows.
         var row = new Border
         {
             Child = grid, Padding = new Thickness(8, 10, 8, 10), MinHeight = 44,
@@ -1280,7 +1280,7 @@ public sealed class AskBarWindow : Window
     private FrameworkElement SayRow(string say)
     {
         var label = VoiceText("Say", 17, BarStyle.Mute, true);
-        label.Width = 24;                            // the same column the step markers hold (Pass 2.7.2k)
+        label.Width = 24;                            // the same column the step markers hold
         label.Margin = new Thickness(0, 0, 12, 0);
         label.VerticalAlignment = VerticalAlignment.Center;
         var copy = Quiet(_copied ? "Copied" : "Copy", () =>
@@ -1330,11 +1330,11 @@ public sealed class AskBarWindow : Window
     {
         // A Juice panel takes the place of the plain error.
         if (_juice is { } juice) { RenderJuice(juice); return; }
-        // Kept on screen while the situation lasts (2.7.5b): the box holds the question for
+        // Kept on screen while the situation lasts: the box holds the question for
         // a retry, so "What Wing was asked" is here too.
         if (_asked.Length > 0) _body.Children.Add(AskedLine());
         // "Saying this again will work." under a read that already failed was a promise the
-        // next call had not earned (Pass 2.7.2h, line 61).
+        // next call had not earned.
         var message = VoiceText(_errorTitle, 24, BarStyle.Ink, false);
         message.Margin = new Thickness(0, _asked.Length > 0 ? 8 : 0, 0, 0);
         // Assertive, unlike the polite status lines, so a failure is announced at once.
@@ -1358,7 +1358,7 @@ public sealed class AskBarWindow : Window
         }
     }
 
-    /// <summary>Juice Panel (2.7.0a): the asked line, then the panel JuiceContent builds,
+    /// <summary>Juice Panel: the asked line, then the panel JuiceContent builds,
     /// whose choices come back through PickTopUp.</summary>
     private void RenderJuice(Juice juice)
     {
@@ -1380,7 +1380,7 @@ public sealed class AskBarWindow : Window
         return b;
     }
 
-    /// <summary>A quiet text button (2.7.2l): it picks up a background while the pointer is
+    /// <summary>A quiet text button: it picks up a background while the pointer is
     /// on it and a focus ring from the keyboard.</summary>
     internal static ControlTemplate QuietTemplate()
     {
@@ -1507,7 +1507,7 @@ public sealed class AskBarWindow : Window
         return root;
     }
 
-    /// <summary>Small round close paints a ring on hover and a clearer X (Pass 2.7.2e).</summary>
+    /// <summary>Small round close paints a ring on hover and a clearer X.</summary>
     internal static ControlTemplate CloseTemplate()
     {
         var root = new ControlTemplate(typeof(Button));

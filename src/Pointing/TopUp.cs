@@ -1,5 +1,3 @@
-using System.Collections.Frozen;
-
 namespace Wing.Pointing;
 
 public abstract record TopUp
