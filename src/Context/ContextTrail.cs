@@ -253,8 +253,8 @@ public sealed class ContextTrail
             }
 
         if (browser) return null;
-        var title2 = (title ?? "").Trim();
-        return title2.Length is > 0 and <= 60 ? title2 : null;
+        var trimmed = (title ?? "").Trim();
+        return trimmed.Length is > 0 and <= 60 ? trimmed : null;
     }
 
     /// <summary>
