@@ -199,12 +199,12 @@ public static class SmokeLogic
         // Each row is 7 + 92 + 1 = 100 chars, so 500 rows plus the 21-char last line make 50,021
         // chars. Cutting to 40,000 on a line boundary leaves between 39,901 and 40,000.
         var paste = string.Concat(Enumerable.Repeat(row, 500)) + "Amara: see you Friday";
-        var sent = Limits.NewestEnd(paste, 40_000);
-        Expect(sent.Length <= 40_000 && sent.Length > 40_000 - row.Length, "length " + sent.Length);
+        var sent = Limits.NewestEnd(paste, Limits.ScreenText);
+        Expect(sent.Length <= Limits.ScreenText && sent.Length > Limits.ScreenText - row.Length, "length " + sent.Length);
         Expect(sent.StartsWith("Amara: ", StringComparison.Ordinal)
             && sent.EndsWith("see you Friday", StringComparison.Ordinal), "newest end, whole lines");
-        Expect(Limits.NewestEnd("short", 40_000) == "short", "a short paste changed");
-        Expect(Limits.NewestEnd(new string('y', 50_000), 40_000).Length == 40_000, "one long line");
+        Expect(Limits.NewestEnd("short", Limits.ScreenText) == "short", "a short paste changed");
+        Expect(Limits.NewestEnd(new string('y', 50_000), Limits.ScreenText).Length == Limits.ScreenText, "one long line");
         // Two chars per emoji: a raw cut would open on half of one.
         Expect(Limits.NewestEnd("abc😀def", 4) == "def", "half an emoji");
         return $"{paste.Length} characters pasted, the newest {sent.Length} sent";
