@@ -35,7 +35,7 @@ public class RepliesTests
         using var chat = await ChatWindow.OpenAsync("Noor - Chat", "Noor: Did the parcel arrive?");
         var coordinator = Desk.Wing;
         await coordinator.RepliesAsync();
-        var first = (string)(await WingApi.Shared.ExportAsync()).GetProperty("matches")[0].GetProperty("id").GetString()!;
+        var first = (await WingApi.Shared.ExportAsync()).GetProperty("matches")[0].GetProperty("id").GetString()!;
 
         // A new session's account never met the person; the next ask still carries the old match.
         await Shown.FreshAccountAsync();
